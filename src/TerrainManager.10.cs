@@ -72,10 +72,10 @@ public partial class TerrainManager
 			for (int y = 1; y < WorldHeight - 1; y++)
 			{
 				// Check if this is a valid anchor point (solid below, air here)
-				if (_tiles[x, y + 1] == TileEmpty || _tiles[x, y + 1] == 3)
+				if (_tiles[x, y + 1] == EMPTY || _tiles[x, y + 1] == 3)
 					continue;
 
-				if (_tiles[x, y] != TileEmpty)
+				if (_tiles[x, y] != EMPTY)
 					continue;
 
 				// Convert to real world coordinates
@@ -130,7 +130,7 @@ public partial class TerrainManager
 						hasSpace = false;
 						break;
 					}
-					if (_tiles[checkX, y + 1] == TileEmpty || _tiles[checkX, y + 1] == 3)
+					if (_tiles[checkX, y + 1] == EMPTY || _tiles[checkX, y + 1] == 3)
 					{
 						hasSpace = false;
 						break;
@@ -165,7 +165,7 @@ public partial class TerrainManager
 							hasSpace = false;
 							break;
 						}
-						if (_tiles[checkX, checkY] != TileEmpty)
+						if (_tiles[checkX, checkY] != EMPTY)
 						{
 							hasSpace = false;
 							break;
@@ -296,7 +296,7 @@ public partial class TerrainManager
 				continue;
 
 			// Check if position is solid and surrounded by terrain
-			if (_tiles[worldX, worldY] == TileEmpty)
+			if (_tiles[worldX, worldY] == EMPTY)
 				continue;
 
 			// Verify there's enough terrain around (not on edge of map)
@@ -311,7 +311,7 @@ public partial class TerrainManager
 					int checkY = worldY + dy;
 					if (checkX >= 0 && checkX < WorldWidth && checkY >= 0 && checkY < WorldHeight)
 					{
-						if (_tiles[checkX, checkY] != TileEmpty)
+						if (_tiles[checkX, checkY] != EMPTY)
 							terrainCheckCount++;
 					}
 				}
@@ -458,7 +458,7 @@ public partial class TerrainManager
 			return;
 
 		// Clear tile data
-		_tiles[texX, texY] = TileEmpty;
+		_tiles[texX, texY] = EMPTY;
 		_health[texX, texY] = 0;
 		_hasGold[texX, texY] = false;
 
@@ -811,7 +811,7 @@ public partial class TerrainManager
 	{
 		Vector2I texPos = WorldToTex(worldPos);
 		if (!IsValidTexPos(texPos))
-			return TileEmpty;
+			return EMPTY;
 
 		return _tiles[texPos.X, texPos.Y];
 	}
@@ -823,18 +823,18 @@ public partial class TerrainManager
 
 	public bool IsSolid(Vector2I worldPos)
 	{
-		return GetTile(worldPos) != TileEmpty;
+		return GetTile(worldPos) != EMPTY;
 	}
 
 	public bool IsSolid(int worldX, int worldY)
 	{
-		return GetTile(worldX, worldY) != TileEmpty;
+		return GetTile(worldX, worldY) != EMPTY;
 	}
 
 	public bool IsSolidForAutoTile(int worldX, int worldY)
 	{
 		byte tile = GetTile(worldX, worldY);
-		return tile != TileEmpty && tile != 3;
+		return tile != EMPTY && tile != 3;
 	}
 
 	public bool IsTileType(int worldX, int worldY, byte tileType)
@@ -868,7 +868,7 @@ public partial class TerrainManager
 
 				int texX = centerTex.X + dx;
 				int texY = centerTex.Y + dy;
-				if (texX < 0 || texX >= WorldWidth || texY < 0 || texY >= WorldHeight || _tiles[texX, texY] == TileEmpty)
+				if (texX < 0 || texX >= WorldWidth || texY < 0 || texY >= WorldHeight || _tiles[texX, texY] == EMPTY)
 					continue;
 
 				// Tile value 2 counts as ore even without a gold flag.
@@ -1080,7 +1080,7 @@ public partial class TerrainManager
 		{
 			for (int y = 0; y < WorldHeight; y++)
 			{
-				if (_hasGold[x, y] && _tiles[x, y] != TileEmpty)
+				if (_hasGold[x, y] && _tiles[x, y] != EMPTY)
 				{
 					int worldX = x - WorldOffsetX;
 					int worldY = y;

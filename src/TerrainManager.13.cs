@@ -124,7 +124,7 @@ public partial class TerrainManager : Node2D
     /// <summary>
     /// Starts one second in the past so the first pump is not throttled.
     /// </summary>
-    private int _lastOsPumpTick = Environment.TickCount - 1000;
+    private int _lastOsPumpTick = System.Environment.TickCount - 1000;
 
     private Color _baseTerrainModulate = new Color(1f, 1f, 1f, 1f);
     private Color _baseBackgroundModulate = new Color(1f, 1f, 1f, 1f);
@@ -132,6 +132,20 @@ public partial class TerrainManager : Node2D
     private Dictionary<Vector2I, int> _groundDeco2x2 = new();
     private Dictionary<Vector2I, Vector2I> _groundDeco2x2Tiles = new();
     private readonly Dictionary<int, bool> _collisionPinValidated = new();
+
+    /// <summary>Running timing text and stopwatch of one generation pass sequence.</summary>
+    private struct PerfStepTimes
+    {
+        public System.Text.StringBuilder passTimes;
+        public System.Diagnostics.Stopwatch passSw;
+    }
+
+    /// <summary>Running timing text and stopwatch of one chunk load batch.</summary>
+    private struct ChunkLoadBatchPerfTimes
+    {
+        public System.Text.StringBuilder passTimes;
+        public System.Diagnostics.Stopwatch passSw;
+    }
 
     private void PerfStep(string name, ref PerfStepTimes a) 
     { 
@@ -141,6 +155,11 @@ public partial class TerrainManager : Node2D
         a.passTimes.Append(name).Append("=").Append(a.passSw.ElapsedMilliseconds).Append("ms "); 
         a.passSw.Restart(); 
         PumpOsEvents();
+    }
+    private void Lap(string name, ref System.Diagnostics.Stopwatch sw, ref System.Text.StringBuilder passTimes)
+    {
+        var times = new PerfStepTimes { passTimes = passTimes, passSw = sw };
+        PerfStep(name, ref times);
     }
     private void PerfStepChunk(string name, ref ChunkLoadBatchPerfTimes a) 
     { 

@@ -472,6 +472,40 @@ namespace MiningGame
         }
 
         /// <summary>
+        /// Gives the OreLayer its own TileSet: source 0 is the layer's ore and source 1 its
+        /// secondary ore, each a vertical strip of TileSize variants at (0, variant). The variant
+        /// count is the number of cells both strips hold.
+        /// </summary>
+        private void SetupOreTileSet()
+        {
+            var tileSet = new TileSet();
+            tileSet.TileSize = new Vector2I(TileSize, TileSize);
+
+            string[] orePaths = { CurrentLayer.OreTexturePath, CurrentLayer.SecondaryOreTexturePath };
+            for (int sourceId = 0; sourceId < orePaths.Length; sourceId++)
+            {
+                var texture = GD.Load<Texture2D>(orePaths[sourceId]);
+                if (texture == null)
+                {
+                    GD.PrintErr($"[TerrainManager] Could not load ore texture: {orePaths[sourceId]}");
+                    continue;
+                }
+
+                var oreSource = new TileSetAtlasSource();
+                oreSource.Texture = texture;
+                oreSource.TextureRegionSize = new Vector2I(TileSize, TileSize);
+                tileSet.AddSource(oreSource, sourceId);
+
+                int variants = texture.GetHeight() / TileSize;
+                for (int variant = 0; variant < variants; variant++)
+                    oreSource.CreateTile(new Vector2I(0, variant));
+                _goldTileVariants = sourceId == 0 ? variants : Math.Min(_goldTileVariants, variants);
+            }
+
+            _oreLayer.TileSet = tileSet;
+        }
+
+        /// <summary>
         /// Set up the background layers (tinted versions of middle layer tiles).
         /// IMPORTANT: RenderLayer must have its TileSet set before this is called,
         /// since TileMapLayer.TileSet holds a reference (not a copy).

@@ -82,6 +82,8 @@ namespace MiningGame
             var waterfallImpactLocalXs = waterfallPositions
                 .Select(wf => wf.WorldX - spriteLeft)
                 .ToList();
+            // Slots without a waterfall get an x far off the overlay, so the shader draws no impact there.
+            float ImpactParam(int i) => i < waterfallImpactLocalXs.Count ? waterfallImpactLocalXs[i] : -100000f;
 
             // QueueFree is deferred, so the old effects node still exists until the end of the
             // frame while the new one is built.
@@ -652,6 +654,42 @@ namespace MiningGame
             SetupDecorationGlow();
         }
 
+        /// <summary>
+        /// Builds the tileable noise texture the wind and glow shaders sample as noise_texture,
+        /// seeded like the terrain. Each pixel blends the noise at its spot with the noise one
+        /// texture size away, so opposite edges meet without a seam.
+        /// </summary>
+        private ImageTexture CreateNoiseImageTexture()
+        {
+            const int size = 128;
+            var image = Image.CreateEmpty(size, size, false, Image.Format.Rgba8);
+            if (image == null)
+                return null;
+
+            var noise = new FastNoiseLite
+            {
+                NoiseType = FastNoiseLite.NoiseTypeEnum.Simplex,
+                Seed = (int)NoiseSeed,
+                Frequency = 0.05f,
+                FractalOctaves = 3
+            };
+            for (int x = 0; x < size; x++)
+            {
+                for (int y = 0; y < size; y++)
+                {
+                    float u = (float)x / size;
+                    float v = (float)y / size;
+                    float n = noise.GetNoise2D(x, y) * (1f - u) * (1f - v)
+                        + noise.GetNoise2D(x - size, y) * u * (1f - v)
+                        + noise.GetNoise2D(x, y - size) * (1f - u) * v
+                        + noise.GetNoise2D(x - size, y - size) * u * v;
+                    float value = (n + 1f) * 0.5f;
+                    image.SetPixel(x, y, new Color(value, value, value, 1f));
+                }
+            }
+            return ImageTexture.CreateFromImage(image);
+        }
+
         private void SetupDecorationGlow()
         {
             // Calling it again keeps the first texture and material, which every halo shares.
@@ -761,6 +799,19 @@ namespace MiningGame
             // For example, a 32x48 sprite with scaleMul 1.5 targets 72 px, so the scale is 72 / 64
             // = 1.125.
             glow.Scale = new Vector2(target / gCount, target / gCount);
+        }
+
+        /// <summary>
+        /// Hides the halo EnsureGlowHalo added, keeping it for reuse; a sprite without one is left
+        /// alone.
+        /// </summary>
+        private static void HideGlowHalo(Sprite2D sprite)
+        {
+            foreach (var child in sprite.GetChildren())
+            {
+                if (child is Sprite2D glow && glow.Name == "GlowHalo")
+                    glow.Visible = false;
+            }
         }
     }
 }

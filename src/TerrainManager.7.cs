@@ -99,6 +99,161 @@ public partial class TerrainManager : Node2D
 		}
 	}
 
+	private const string CrystalChunkTexturePath = "res://Assets/crystal_chunks.png";
+
+	/// <summary>
+	/// Sets up what the crystal chunks need: the sprite container, the chunk art (one TileSize
+	/// frame per layer, side by side along X), the shimmer and glow materials, and the six crystal
+	/// sound players fed from the crystal SFX exports.
+	/// </summary>
+	private void SetupCrystalChunkLayer()
+	{
+		_crystalChunkContainer = new Node2D();
+		_crystalChunkContainer.Name = "CrystalChunks";
+		_crystalChunkContainer.ZIndex = 1;
+		AddChild(_crystalChunkContainer);
+
+		_crystalChunkTexture = GD.Load<Texture2D>(CrystalChunkTexturePath);
+		if (_crystalChunkTexture == null)
+			GD.PrintErr($"[TerrainManager] Could not load crystal chunk texture: {CrystalChunkTexturePath}");
+
+		// The crystal decoration shader gives the chunks glow and sparkle without any sway.
+		var shimmerShader = GD.Load<Shader>("res://Shaders/mushroom_deco_wind_glow.gdshader");
+		if (shimmerShader != null)
+		{
+			_crystalShimmerMaterial = new ShaderMaterial();
+			_crystalShimmerMaterial.Shader = shimmerShader;
+			_crystalShimmerMaterial.SetShaderParameter("amplitude", 0.0f);
+			_crystalShimmerMaterial.SetShaderParameter("time_scale", 0.0f);
+			_crystalShimmerMaterial.SetShaderParameter("glow_color", CurrentLayer.OreGlowColor);
+			_crystalShimmerMaterial.SetShaderParameter("glow_intensity", 0.5f);
+			_crystalShimmerMaterial.SetShaderParameter("sparkle_intensity", 1.0f);
+			_crystalShimmerMaterial.SetShaderParameter("sparkle_color", CurrentLayer.OreGlowColor.Lightened(0.5f));
+		}
+
+		// The chunks glow with the soft additive halo the decorations share.
+		SetupDecorationGlow();
+		_crystalGlowTexture = _decoGlowTexture;
+		_crystalGlowMaterial = _decoGlowMaterial;
+
+		AudioStreamPlayer AddCrystalPlayer(string name, AudioStream stream)
+		{
+			var player = new AudioStreamPlayer { Name = name, Stream = stream };
+			AddChild(player);
+			return player;
+		}
+		_crystalHitPlayer = AddCrystalPlayer("CrystalHitPlayer", CrystalHitSfx);
+		_crystalMilestone1Player = AddCrystalPlayer("CrystalMilestone1Player", CrystalHitMilestone1Sfx);
+		_crystalMilestone2Player = AddCrystalPlayer("CrystalMilestone2Player", CrystalHitMilestone2Sfx);
+		_crystalMilestone3Player = AddCrystalPlayer("CrystalMilestone3Player", CrystalHitMilestone3Sfx);
+		_crystalMilestone4Player = AddCrystalPlayer("CrystalMilestone4Player", CrystalHitMilestone4Sfx);
+		_crystalBreakPlayer = AddCrystalPlayer("CrystalBreakPlayer", CrystalBreakSfx);
+	}
+
+	/// <summary>This layer's frame of the crystal chunk art, or null when the art has none for it.</summary>
+	private Texture2D GetCrystalChunkTextureForCurrentLayer()
+	{
+		if (_crystalChunkTexture == null || (CurrentLayerIndex + 1) * TileSize > _crystalChunkTexture.GetWidth())
+			return null;
+
+		var frame = new AtlasTexture();
+		frame.Atlas = _crystalChunkTexture;
+		frame.Region = new Rect2(CurrentLayerIndex * TileSize, 0, TileSize, TileSize);
+		return frame;
+	}
+
+	/// <summary>
+	/// Puts the crystal sprite, with its glow behind it, over a type-8 cell. Loads and flushes call
+	/// this for cells that may have one already, and a live one is then left as it is.
+	/// </summary>
+	private void CreateCrystalChunkSprite(Vector2I worldPos)
+	{
+		if (_crystalChunkSprites.TryGetValue(worldPos, out var existing) && GodotObject.IsInstanceValid(existing))
+			return;
+		var texture = GetCrystalChunkTextureForCurrentLayer();
+		if (_crystalChunkContainer == null || texture == null)
+			return;
+
+		var sprite = new Sprite2D();
+		sprite.Name = $"CrystalChunk_{worldPos.X}_{worldPos.Y}";
+		sprite.Texture = texture;
+		sprite.TextureFilter = CanvasItem.TextureFilterEnum.Nearest;
+		sprite.Position = TileToPixel(worldPos) + new Vector2(TileSize * 0.5f, TileSize * 0.5f);
+		sprite.Material = _crystalShimmerMaterial;
+
+		AddCrystalGlow(sprite, "CrystalGlow");
+
+		_crystalChunkContainer.AddChild(sprite);
+		_crystalChunkSprites[worldPos] = sprite;
+	}
+
+	/// <summary>Adds a sprite of the crystal glow, in the layer's ore glow colour, behind a chunk.</summary>
+	private Sprite2D AddCrystalGlow(Node2D chunk, string name)
+	{
+		var glow = new Sprite2D();
+		glow.Name = name;
+		glow.Texture = _crystalGlowTexture;
+		glow.Material = _crystalGlowMaterial;
+		glow.Modulate = CurrentLayer.OreGlowColor;
+		glow.ShowBehindParent = true;
+		chunk.AddChild(glow);
+		return glow;
+	}
+
+	/// <summary>
+	/// Each hit on a crystal chunk plays a tink at a random pitch: the tink of its milestone band
+	/// (hits 1-10, 11-20, 21-30 and 31-50), or the plain hit sound where the band has none.
+	/// Entering a new band brightens and swells the chunk and grows its spinning rays.
+	/// </summary>
+	private void UpdateCrystalChunkEffects(Vector2I worldPos, int hits)
+	{
+		int milestone = hits <= 10 ? 1 : hits <= 20 ? 2 : hits <= 30 ? 3 : 4;
+		if (!_crystalCurrentMilestone.TryGetValue(worldPos, out int current) || current != milestone)
+		{
+			_crystalCurrentMilestone[worldPos] = milestone;
+			if (_crystalChunkSprites.TryGetValue(worldPos, out var sprite) && GodotObject.IsInstanceValid(sprite))
+			{
+				float strength = 1f + milestone * 0.15f;
+				sprite.Modulate = new Color(strength, strength, strength, 1f);
+				sprite.Scale = Vector2.One * (1f + milestone * 0.05f);
+
+				if (!_crystalSpinningRays.TryGetValue(worldPos, out var rays) || !GodotObject.IsInstanceValid(rays))
+				{
+					var raySprite = AddCrystalGlow(sprite, "CrystalRays");
+					// One full turn every two seconds for as long as the chunk stands; the tween
+					// ends with the sprite.
+					raySprite.CreateTween().SetLoops().TweenMethod(
+						Callable.From((float angle) => { raySprite.Rotation = angle; }), 0f, Mathf.Pi * 2f, 2.0);
+					rays = raySprite;
+					_crystalSpinningRays[worldPos] = rays;
+				}
+				rays.Scale = Vector2.One * (0.5f + milestone * 0.25f);
+			}
+		}
+
+		var tink = milestone switch
+		{
+			1 => _crystalMilestone1Player,
+			2 => _crystalMilestone2Player,
+			3 => _crystalMilestone3Player,
+			_ => _crystalMilestone4Player,
+		};
+		if (tink?.Stream == null)
+			tink = _crystalHitPlayer;
+		if (tink != null)
+		{
+			tink.PitchScale = 0.9f + GD.Randf() * 0.2f;
+			tink.Play();
+		}
+	}
+
+	/// <summary>The shatter: the break sound, and shards flying out from the cell's centre.</summary>
+	private void PlayCrystalBreakEffect(Vector2I worldPos)
+	{
+		_crystalBreakPlayer?.Play();
+		SpawnCrystalShards(TileToPixel(worldPos) + new Vector2(TileSize * 0.5f, TileSize * 0.5f));
+	}
+
 	private void RemoveCrystalChunkSprite(Vector2I worldPos)
 	{
 		if (_crystalChunkSprites.TryGetValue(worldPos, out var sprite))

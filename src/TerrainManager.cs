@@ -36,6 +36,8 @@ public partial class TerrainManager : Node2D
     public const byte MUSHROOM_STEM = 6;
     public const byte GEM = 7;              // white gem ore - intermediate ore requiring gun to mine
     public const byte CRYSTAL_CHUNK = 8;   // rare crystal chunk - not visible/mineable until collapse animation
+    /// <summary>Type 3 as the placement checks name it: nothing rests on it or hangs from it.</summary>
+    private enum TileType : byte { Bedrock = 3 }
 
     private byte[,] _tiles;
     private int[,] _health;
@@ -235,25 +237,6 @@ public partial class TerrainManager : Node2D
     private bool _exportTriggered = false;
 
     public const int FinalBossBedrockSourceId = 23;
-
-    // ==================== SIGNALS ====================
-    [Signal]
-    public delegate void TileClearedEventHandler(Vector2I position, int revealedTile, int goldCount, int gemCount);
-
-    [Signal]
-    public delegate void TileDamagedEventHandler(Vector2I position, int health);
-
-    [Signal]
-    public delegate void ChunkLoadedEventHandler(Vector2I chunkPos);
-
-    [Signal]
-    public delegate void DecorationRemovedEventHandler(Vector2I tilePos);
-
-    [Signal]
-    public delegate void OreBouncedEventHandler(Vector2I tilePos);
-
-    [Signal]
-    public delegate void ChunkUnloadedEventHandler(Vector2I chunkPos, Vector2I playerChunk);
 
     // ==================== CRYSTAL CHUNK SFX ====================
 
