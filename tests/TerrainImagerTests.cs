@@ -15,8 +15,6 @@ public class TerrainImagerTests
     {
         string output = Path.Combine(Path.GetTempPath(), $"imager-{Guid.NewGuid():N}.png");
         var imager = Host.ImagerScene();
-        imager.ImageWidth = 1024;
-        imager.ImageHeight = 768;
         imager.OutputPath = output;
 
         string printed = Printed.By(() => Host.Play(imager));
@@ -24,10 +22,10 @@ public class TerrainImagerTests
         Assert.Contains($"[TerrainImager] SUCCESS! Saved to: {output}", printed);
         var png = ImageResult.FromMemory(File.ReadAllBytes(output), ColorComponents.RedGreenBlueAlpha);
         File.Delete(output);
-        Assert.Equal((1024, 768), (png.Width, png.Height));
+        Assert.Equal((2048, 2048), (png.Width, png.Height));
 
         // Every 16x16 cell is either drawn whole from the atlas or left transparent.
-        int cols = 64, rows = 48;
+        int cols = 128, rows = 128;
         var solid = new bool[cols, rows];
         for (int cx = 0; cx < cols; cx++)
         for (int cy = 0; cy < rows; cy++)
@@ -40,12 +38,13 @@ public class TerrainImagerTests
         Assert.Equal(generated, solid.Cast<bool>().Count(s => s));
         Assert.Contains($"Rendered {generated} tiles", printed);
 
-        // The noise is sampled on circles, so the last column continues into column 0 the way
-        // neighbouring columns do.
-        int rowsSolidAtEdge = Enumerable.Range(0, rows).Count(y => solid[cols - 1, y]);
-        int joined = Enumerable.Range(0, rows).Count(y => solid[cols - 1, y] && solid[0, y]);
-        Assert.True(rowsSolidAtEdge > 0);
-        Assert.True(joined * 2 > rowsSolidAtEdge, $"{joined} of {rowsSolidAtEdge} edge cells join");
+        // The noise is sampled on circles, so the last column meets column 0 the way any two
+        // neighbouring columns meet: no more cells differ across the seam than across the
+        // roughest neighbouring pair inside the image.
+        int Differ(int a, int b) => Enumerable.Range(0, rows).Count(y => solid[a, y] != solid[b, y]);
+        int roughest = Enumerable.Range(0, cols - 1).Max(x => Differ(x, x + 1));
+        Assert.InRange(Differ(cols - 1, 0), 0, roughest);
+        Assert.True(Differ(0, cols / 2) > roughest, "far columns differ more than neighbours");
     }
 
     [Fact]

@@ -9,7 +9,7 @@ public sealed class Array<T> : IEnumerable<T>
     private readonly List<T> _items;
 
     public Array() { _items = new List<T>(); }
-    public Array(IEnumerable<T> items) { _items = new List<T>(items); }
+    public Array(IEnumerable<T> collection) { _items = new List<T>(collection); }
 
     public int Count => _items.Count;
     public T this[int index] { get => _items[index]; set => _items[index] = value; }

@@ -19,7 +19,7 @@ public sealed class ExportGroupAttribute : Attribute
 [AttributeUsage(AttributeTargets.Delegate)]
 public sealed class SignalAttribute : Attribute { }
 
-public enum Error { Ok = 0, Failed = 1, FileCantWrite = 10, FileNotFound = 7 }
+public enum Error { Ok = 0, Failed = 1, FileNotFound = 7, FileCantWrite = 13 }
 
 public class GodotObject : IDisposable
 {
@@ -111,6 +111,8 @@ public class GodotObject : IDisposable
     internal static string PascalCase(string name) =>
         string.Concat(name.Split('_', StringSplitOptions.RemoveEmptyEntries).Select(p => char.ToUpperInvariant(p[0]) + p[1..]));
 }
+
+public class RefCounted : GodotObject { }
 
 public sealed class StringName : IEquatable<StringName>
 {

@@ -62,10 +62,11 @@ public partial class FastNoiseLite : Noise
         _ => Simplex(seed, x, y, z),
     };
 
-    private static readonly int[,] Gradients =
+    /// <summary>The twelve cube-edge directions, four of them twice, so a hash picks one with a mask.</summary>
+    private static readonly float[] Gradients =
     {
-        { 1, 1, 0 }, { -1, 1, 0 }, { 1, -1, 0 }, { -1, -1, 0 }, { 1, 0, 1 }, { -1, 0, 1 },
-        { 1, 0, -1 }, { -1, 0, -1 }, { 0, 1, 1 }, { 0, -1, 1 }, { 0, 1, -1 }, { 0, -1, -1 },
+        1, 1, 0, -1, 1, 0, 1, -1, 0, -1, -1, 0, 1, 0, 1, -1, 0, 1, 1, 0, -1, -1, 0, -1,
+        0, 1, 1, 0, -1, 1, 0, 1, -1, 0, -1, -1, 1, 1, 0, -1, 1, 0, 0, -1, 1, 0, -1, -1,
     };
 
     private static int Hash(int seed, int x, int y, int z)
@@ -80,8 +81,8 @@ public partial class FastNoiseLite : Noise
 
     private static float Dot(int seed, int x, int y, int z, float dx, float dy, float dz)
     {
-        int g = (Hash(seed, x, y, z) & int.MaxValue) % 12;
-        return Gradients[g, 0] * dx + Gradients[g, 1] * dy + Gradients[g, 2] * dz;
+        int g = (Hash(seed, x, y, z) & 15) * 3;
+        return Gradients[g] * dx + Gradients[g + 1] * dy + Gradients[g + 2] * dz;
     }
 
     private static float Fade(float t) => t * t * t * (t * (t * 6f - 15f) + 10f);

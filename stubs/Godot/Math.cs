@@ -98,8 +98,8 @@ public struct Vector4
 
 public struct Rect2
 {
-    public Vector2 Position;
-    public Vector2 Size;
+    public Vector2 Position { get; set; }
+    public Vector2 Size { get; set; }
 
     public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
     public Rect2(float x, float y, float width, float height) : this(new Vector2(x, y), new Vector2(width, height)) { }
@@ -109,8 +109,8 @@ public struct Rect2
 
 public struct Rect2I
 {
-    public Vector2I Position;
-    public Vector2I Size;
+    public Vector2I Position { get; set; }
+    public Vector2I Size { get; set; }
 
     public Rect2I(int x, int y, int width, int height) { Position = new Vector2I(x, y); Size = new Vector2I(width, height); }
 }
@@ -123,6 +123,14 @@ public struct Color : IEquatable<Color>
     public float A;
 
     public Color(float r, float g, float b, float a = 1f) { R = r; G = g; B = b; A = a; }
+
+    /// <summary>An HTML colour code: "#rrggbb" or "#rrggbbaa".</summary>
+    public Color(string code)
+    {
+        string hex = code.TrimStart('#');
+        float Channel(int i) => i * 2 < hex.Length ? Convert.ToInt32(hex.Substring(i * 2, 2), 16) / 255f : 1f;
+        (R, G, B, A) = (Channel(0), Channel(1), Channel(2), Channel(3));
+    }
 
     public Color Lightened(float amount) =>
         new(R + (1f - R) * amount, G + (1f - G) * amount, B + (1f - B) * amount, A);
@@ -174,6 +182,7 @@ public static class Mathf
     public static float Floor(float s) => MathF.Floor(s);
     public static float Ceil(float s) => MathF.Ceiling(s);
     public static float Round(float s) => MathF.Round(s);
+    public static double Round(double s) => Math.Round(s);
     public static int CeilToInt(float s) => (int)MathF.Ceiling(s);
     public static int Min(int a, int b) => Math.Min(a, b);
     public static float Min(float a, float b) => MathF.Min(a, b);

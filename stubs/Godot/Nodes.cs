@@ -21,6 +21,7 @@ public partial class Node : GodotObject
 
     public virtual void _Ready() { }
     public virtual void _Process(double delta) { }
+    public virtual void _Input(InputEvent @event) { }
 
     public Node GetParent() => _parent;
     public Collections.Array<Node> GetChildren(bool includeInternal = false) => new(_children);
@@ -152,7 +153,7 @@ public partial class CanvasItem : Node
     public bool ZAsRelative { get; set; } = true;
     public bool ShowBehindParent { get; set; }
     public bool TopLevel { get; set; }
-    public uint LightMask { get; set; } = 1;
+    public int LightMask { get; set; } = 1;
     public Material Material { get; set; }
     public TextureFilterEnum TextureFilter { get; set; }
     public TextureRepeatEnum TextureRepeat { get; set; }
@@ -219,6 +220,7 @@ public partial class SceneTree : GodotObject
 {
     internal static readonly List<Action> Deferred = new();
     internal static readonly List<Node> PendingFree = new();
+    internal static readonly List<Tween> Tweens = new();
 
     public Window Root { get; } = new() { Name = "root" };
     public Node CurrentScene { get; set; }
@@ -227,6 +229,8 @@ public partial class SceneTree : GodotObject
     {
         Deferred.Clear();
         PendingFree.Clear();
+        Tweens.Clear();
+        Input.Reset();
         Root.Enter(this);
     }
 
@@ -234,15 +238,29 @@ public partial class SceneTree : GodotObject
         Root.SelfAndDescendants().FirstOrDefault(n => n.IsInGroup(group));
 
     /// <summary>
-    /// One frame: every node's _Process runs, then deferred calls and queued frees happen.
+    /// One frame: queued input events go to _Input (a mouse event also moves the viewport's mouse),
+    /// then every node's _Process runs, and deferred calls and queued frees happen at the end.
     /// </summary>
     public void Iterate(double delta)
     {
+        foreach (var @event in Input.TakeEvents())
+        {
+            if (@event is InputEventMouseButton mouse)
+                Root.MousePosition = mouse.Position;
+            foreach (var node in Root.SelfAndDescendants().Reverse())
+            {
+                if (Node.IsInstanceValid(node) && node.GetTree() == this)
+                    node._Input(@event);
+            }
+        }
         foreach (var node in Root.SelfAndDescendants())
         {
             if (Node.IsInstanceValid(node) && node.GetTree() == this)
                 node._Process(delta);
         }
+        foreach (var tween in Tweens.ToList())
+            tween.Step(delta);
+        Input.EndFrame();
         while (Deferred.Count > 0)
         {
             var calls = Deferred.ToList();

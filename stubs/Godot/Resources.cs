@@ -7,7 +7,7 @@ using StbImageWriteSharp;
 
 namespace Godot;
 
-public class Resource : GodotObject
+public class Resource : RefCounted
 {
     public string ResourcePath { get; set; } = "";
 
