@@ -138,6 +138,8 @@ internal static class ResFiles
         Resource resource = Path.GetExtension(file).ToLowerInvariant() switch
         {
             ".png" => LoadPng(file),
+            ".gdshader" => new Shader { Code = File.ReadAllText(file) },
+            ".wav" => LoadWav(file),
             _ => null,
         };
         if (resource != null)
@@ -149,6 +151,35 @@ internal static class ResFiles
     {
         var result = ImageResult.FromMemory(File.ReadAllBytes(file), StbImageSharp.ColorComponents.RedGreenBlueAlpha);
         return ImageTexture.CreateFromImage(Image.FromRgba(result.Width, result.Height, result.Data));
+    }
+
+    /// <summary>Mix rate and frame count from the RIFF header's fmt and data chunks.</summary>
+    private static AudioStreamWav LoadWav(string file)
+    {
+        var wav = new AudioStreamWav();
+        using var reader = new BinaryReader(File.OpenRead(file));
+        reader.ReadBytes(12);
+        int blockAlign = 1;
+        while (reader.BaseStream.Position + 8 <= reader.BaseStream.Length)
+        {
+            string id = new string(reader.ReadChars(4));
+            int size = reader.ReadInt32();
+            long next = reader.BaseStream.Position + size + (size & 1);
+            if (id == "fmt ")
+            {
+                reader.ReadInt16();
+                reader.ReadInt16();
+                wav.MixRate = reader.ReadInt32();
+                reader.ReadInt32();
+                blockAlign = reader.ReadInt16();
+            }
+            else if (id == "data")
+            {
+                wav.Frames = size / Math.Max(1, blockAlign);
+            }
+            reader.BaseStream.Position = next;
+        }
+        return wav;
     }
 
     private static string FindProjectDir(string start)
