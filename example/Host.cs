@@ -23,10 +23,15 @@ public static class Host
         (13, null), (14, null), (15, null), (TerrainManager.FinalBossBedrockSourceId, null),
     };
 
-    /// <summary>Makes the scene the current scene and adds it to a new tree, so its _Ready runs.</summary>
-    public static SceneTree Play(Node scene)
+    /// <summary>
+    /// Adds the autoloads to /root, then makes the scene the current scene and adds it, so its
+    /// _Ready runs.
+    /// </summary>
+    public static SceneTree Play(Node scene, params Node[] autoloads)
     {
         var tree = new SceneTree();
+        foreach (var autoload in autoloads)
+            tree.Root.AddChild(autoload);
         tree.CurrentScene = scene;
         tree.Root.AddChild(scene);
         return tree;

@@ -12,7 +12,7 @@ public sealed class Scene
     public SceneTree Tree;
     public TerrainManager Terrain;
 
-    public static Scene Start(int layer = 0, Action<TerrainManager> setup = null)
+    public static Scene Start(int layer = 0, Action<TerrainManager> setup = null, params Node[] autoloads)
     {
         var root = Host.TerrainScene(layer);
         var terrain = root.GetNode<TerrainManager>("TerrainManager");
@@ -24,7 +24,7 @@ public sealed class Scene
         terrain.MapHeight = 192;
         terrain.NoiseSeed = 1234;
         setup?.Invoke(terrain);
-        return new Scene { Tree = Host.Play(root), Terrain = terrain };
+        return new Scene { Tree = Host.Play(root, autoloads), Terrain = terrain };
     }
 
     public void Run(params string[] commands)
