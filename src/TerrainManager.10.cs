@@ -470,6 +470,7 @@ public partial class TerrainManager
 		_renderLayer?.SetCell(worldPos, -1);
 		_cloudLayer?.SetCell(worldPos, -1);
 		_oreLayer?.SetCell(worldPos, -1);
+		_collisionLayer?.SetCell(worldPos, -1);
 
 		// Remove decorations/meshes at this position
 		RemoveCrystalChunkSprite(worldPos);

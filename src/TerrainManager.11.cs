@@ -142,6 +142,7 @@ namespace MiningGame
             _tiles[texPos.X, texPos.Y] = 0;
             _health[texPos.X, texPos.Y] = 0;
             _hasGold[texPos.X, texPos.Y] = false;
+            _hasSecondaryGold[texPos.X, texPos.Y] = false;
             _hasGem[texPos.X, texPos.Y] = false;
             _crystalHits[texPos.X, texPos.Y] = 0;
             // The occupancy pixel changes here but is only uploaded during the next
@@ -184,6 +185,7 @@ namespace MiningGame
                 _tiles[texPos.X, texPos.Y] = 0;
                 _health[texPos.X, texPos.Y] = 0;
                 _hasGold[texPos.X, texPos.Y] = false;
+                _hasSecondaryGold[texPos.X, texPos.Y] = false;
                 _hasGem[texPos.X, texPos.Y] = false;
                 _crystalHits[texPos.X, texPos.Y] = 0;
                 UpdateOccupancyPixel(texPos, false);
@@ -642,6 +644,7 @@ namespace MiningGame
 
             // Load background for this chunk (common to both modes)
             LoadChunkBackground(startX, startY);
+            LoadChunkSolidBackground(startX, startY);
 
             // Load structures (dungeons) for this chunk
             SpawnStructuresInChunk(chunkPos);

@@ -895,19 +895,25 @@ public partial class TerrainManager : Node2D
         int minBlockY = (int)Math.Floor(minY / TileSize);
         int maxBlockY = (int)Math.Floor(maxY / TileSize);
 
-        // For walls this holds a column index but is compared with rows below; only the Floor and
-        // Ceiling values line up with the row test.
+        // Ceiling and wall sprites are tucked one pixel into their support, so their boxes reach
+        // into the support row (ceilings) or column (walls); the floor box stops above its row.
         int supportY = orientation switch
         {
             CrystalDecoOrientation.Floor => maxBlockY + 1,
-            CrystalDecoOrientation.Ceiling => minBlockY - 1,
-            CrystalDecoOrientation.LeftWall => minBlockX - 1,
-            CrystalDecoOrientation.RightWall => maxBlockX + 1,
+            CrystalDecoOrientation.Ceiling => minBlockY,
+            _ => int.MinValue,
+        };
+        int supportX = orientation switch
+        {
+            CrystalDecoOrientation.LeftWall => minBlockX,
+            CrystalDecoOrientation.RightWall => maxBlockX,
             _ => int.MinValue,
         };
 
         for (int x = minBlockX; x <= maxBlockX; x++)
         {
+            // The support column is skipped because it is solid by design.
+            if (x == supportX) continue;
             int texCol = x + WorldOffsetX;
             if (texCol < 0 || texCol >= WorldWidth) return false;
             for (int y = minBlockY; y <= maxBlockY; y++)

@@ -909,6 +909,7 @@ public partial class TerrainManager : Node2D
         var created2x2Anchors = new HashSet<Vector2I>();
         var createdCrystalAnchors = new HashSet<Vector2I>();
         var createdCrystalGrassAnchors = new HashSet<Vector2I>();
+        var createdMushroomAnchors = new HashSet<Vector2I>();
         for (int x = minX; x <= maxX; x++)
         {
             for (int y = minY; y <= maxY; y++)
@@ -960,6 +961,19 @@ public partial class TerrainManager : Node2D
                         {
                             CreateCrystalGrassSprite(crystalGrassAnchor, cgVariant);
                             createdCrystalGrassAnchors.Add(crystalGrassAnchor);
+                        }
+                    }
+                    continue;
+                }
+
+                if (_mushroomDecoTiles.TryGetValue(stptPos, out Vector2I mushroomAnchor))
+                {
+                    if (!createdMushroomAnchors.Contains(mushroomAnchor))
+                    {
+                        if (_mushroomDecos.TryGetValue(mushroomAnchor, out int mushroomIdx))
+                        {
+                            CreateMushroomSprites(mushroomAnchor, mushroomIdx);
+                            createdMushroomAnchors.Add(mushroomAnchor);
                         }
                     }
                     continue;
