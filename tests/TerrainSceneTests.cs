@@ -106,6 +106,29 @@ public class TerrainSceneTests
         Assert.False(terrain.DamageBlock(new Vector2I(5000, 5)));
     }
 
+    private partial class PlayerUpgrades : Node
+    {
+        public bool CanMineOreInLayer(int layer) => false;
+    }
+
+    [Fact]
+    public void OreTheLayerDoesNotAllowYetBouncesTheHit()
+    {
+        var scene = Scene.Start(0, null, new PlayerUpgrades { Name = "PlayerUpgrades" });
+        var terrain = scene.Terrain;
+        var bounced = new List<Vector2I>();
+        terrain.OreBounced += bounced.Add;
+        terrain.TileCleared += (p, t, ore, layer) => Assert.Fail("cleared");
+        var ore = (from x in Enumerable.Range(-30, 60) from y in Enumerable.Range(0, 19) select new Vector2I(x, y))
+            .First(p => terrain.IsSolid(p) && terrain.HasGoldOre(p));
+
+        scene.Run($"click {scene.At(ore)}");
+
+        Assert.Equal(new[] { ore }, bounced);
+        Assert.True(terrain.IsSolid(ore) && terrain.HasGoldOre(ore));
+        Assert.Equal(terrain.GetMaxHealth(2), terrain.GetHealth(ore));
+    }
+
     [Fact]
     public void ShiftClickExplodesEverySolidTileInTheRadius()
     {
