@@ -157,8 +157,10 @@ public partial class PropertyTweener : Tweener
 
     internal override bool Advance(double elapsed)
     {
-        if (elapsed < _delay || !GodotObject.IsInstanceValid(_object))
-            return !GodotObject.IsInstanceValid(_object);
+        if (!GodotObject.IsInstanceValid(_object))
+            return true;
+        if (elapsed < _delay)
+            return false;
         if (!Started)
         {
             Started = true;
