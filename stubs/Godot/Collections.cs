@@ -15,20 +15,16 @@ public sealed class Array<T> : IEnumerable<T>
     public T this[int index] { get => _items[index]; set => _items[index] = value; }
 
     public void Add(T item) => _items.Add(item);
-    public bool Contains(T item) => _items.Contains(item);
 
     public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public sealed class Dictionary : IEnumerable<KeyValuePair<Variant, Variant>>
+public sealed class Dictionary
 {
     private readonly Dictionary<Variant, Variant> _items = new();
 
     public Variant this[Variant key] { get => _items[key]; set => _items[key] = value; }
 
     public bool ContainsKey(Variant key) => _items.ContainsKey(key);
-
-    public IEnumerator<KeyValuePair<Variant, Variant>> GetEnumerator() => _items.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

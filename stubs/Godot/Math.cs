@@ -27,7 +27,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
     public static Vector2 operator -(Vector2 a) => new(-a.X, -a.Y);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
     public static Vector2 operator *(Vector2 a, float s) => new(a.X * s, a.Y * s);
     public static Vector2 operator *(float s, Vector2 a) => a * s;
     public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.X / b.X, a.Y / b.Y);
@@ -53,7 +52,6 @@ public struct Vector2I : IEquatable<Vector2I>
     public float DistanceTo(Vector2I to) => new Vector2(to.X - X, to.Y - Y).Length();
 
     public static Vector2I operator +(Vector2I a, Vector2I b) => new(a.X + b.X, a.Y + b.Y);
-    public static Vector2I operator -(Vector2I a, Vector2I b) => new(a.X - b.X, a.Y - b.Y);
     public static bool operator ==(Vector2I a, Vector2I b) => a.Equals(b);
     public static bool operator !=(Vector2I a, Vector2I b) => !a.Equals(b);
     public static implicit operator Vector2(Vector2I v) => new(v.X, v.Y);
