@@ -38,7 +38,7 @@ public class LayerTests
     [InlineData(1, "res://Assets/Shaders/mushroom_glow.gdshader", "ParallaxFarTileable3", "ParallaxFogFrontContainer", "SporeParticles", "AmbientBugs")]
     [InlineData(2, "", "ParallaxFarTileable3", "ParallaxRainContainer", "ParallaxFogFrontContainer")]
     [InlineData(3, "res://Assets/Shaders/mushroom_glow.gdshader", "ParallaxSparkleNearContainer", "ParallaxSparkleForegroundContainer", "ParallaxFogMidContainer", "SparkleFront", "GlowHalo")]
-    [InlineData(4, "", "ParallaxFarTileable2", "ParallaxFogFrontContainer", "EmberDeepParallax", "GlowHalo")]
+    [InlineData(4, "", "ParallaxFarTileable2", "ParallaxFogFrontContainer", "EmberDeepParallax", "GlowHalo", "MoltenLavaStreams", "MoltenLavaStream_0")]
     [InlineData(5, "", "ParallaxFarTileable3", "ParallaxFogFrontContainer")]
     [InlineData(6, "res://Assets/Shaders/mushroom_glow.gdshader", "ParallaxFarTileable", "FloatingParticles", "GlowHalo")]
     [InlineData(7, "res://Shaders/cosmos_terrain.gdshader", "ParallaxSparkleBackContainer", "ParallaxSparkleForegroundContainer", "GlowHalo")]

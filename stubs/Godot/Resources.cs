@@ -1,7 +1,9 @@
 // Stand-in for the Godot engine's C# API (GodotSharp 4.4.1): resources, images and textures, and
-// the loader of res:// files (PNG through StbImageSharp, written through StbImageWriteSharp).
+// the loader of res:// files (PNG through StbImageSharp, written through StbImageWriteSharp; a
+// ShaderMaterial .tres with its shader).
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using StbImageSharp;
 using StbImageWriteSharp;
 
@@ -140,6 +142,7 @@ internal static class ResFiles
             ".png" => LoadPng(file),
             ".gdshader" => new Shader { Code = File.ReadAllText(file) },
             ".wav" => LoadWav(file),
+            ".tres" => LoadShaderMaterial(File.ReadAllText(file)),
             _ => null,
         };
         if (resource != null)
@@ -151,6 +154,15 @@ internal static class ResFiles
     {
         var result = ImageResult.FromMemory(File.ReadAllBytes(file), StbImageSharp.ColorComponents.RedGreenBlueAlpha);
         return ImageTexture.CreateFromImage(Image.FromRgba(result.Width, result.Height, result.Data));
+    }
+
+    /// <summary>Of text resources only a ShaderMaterial loads, with the shader its ext_resource path names.</summary>
+    private static ShaderMaterial LoadShaderMaterial(string text)
+    {
+        var shader = Regex.Match(text, "path=\"(res://[^\"]+\\.gdshader)\"");
+        return text.StartsWith("[gd_resource type=\"ShaderMaterial\"") && shader.Success
+            ? new ShaderMaterial { Shader = Load(shader.Groups[1].Value) as Shader }
+            : null;
     }
 
     /// <summary>Mix rate and frame count from the RIFF header's fmt and data chunks.</summary>
