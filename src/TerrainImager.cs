@@ -266,10 +266,7 @@ public partial class TerrainImager : Node2D
         BlobTileMap[0b11101111] = new Vector2I(6, 1);
         BlobTileMap[0b10001101] = new Vector2I(7, 1);
         BlobTileMap[0b01010111] = new Vector2I(8, 1);
-        // Keys are neighbour masks and values are atlas cells. A later assignment to the same key
-        // overwrites an earlier one, so 0b11111111 ends up at (9, 2).
-        BlobTileMap[0b11111111] = new Vector2I(9, 2);
-        BlobTileMap[0b11111111] = new Vector2I(9, 2);
+        BlobTileMap[0b00010111] = new Vector2I(9, 1);
         BlobTileMap[0b10101101] = new Vector2I(10, 1);
         BlobTileMap[0b10111111] = new Vector2I(11, 1);
 
@@ -297,7 +294,7 @@ public partial class TerrainImager : Node2D
         BlobTileMap[0b00111111] = new Vector2I(6, 3);
         BlobTileMap[0b01111111] = new Vector2I(7, 3);
 
-        // Count logs the number of distinct masks. Duplicate keys reduce it.
+        // Count logs the number of distinct masks.
         _blobMapInitialized = true;
         GD.Print($"[TerrainImager] Blob tile map initialized with {BlobTileMap.Count} entries");
     }
