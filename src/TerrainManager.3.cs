@@ -156,9 +156,7 @@ namespace MiningGame
             BlobTileMap[3] = new Vector2I(1, 2);
             BlobTileMap[11] = new Vector2I(2, 2);
             BlobTileMap[9] = new Vector2I(3, 2);
-            // This key is the value of FinalBossBedrockSourceId, not a literal mask like its
-            // neighbours. If that value collides with another mask, the later assignment wins.
-            BlobTileMap[FinalBossBedrockSourceId] = new Vector2I(4, 2);
+            BlobTileMap[23] = new Vector2I(4, 2);
             BlobTileMap[127] = new Vector2I(5, 2);
             BlobTileMap[191] = new Vector2I(6, 2);
             BlobTileMap[45] = new Vector2I(7, 2);
