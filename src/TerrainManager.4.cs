@@ -31,8 +31,10 @@ namespace MiningGame
                 {
                     SetupParallaxRain();
                 }
-                // This branch returns before the fog step, so a level with no far texture gets
-                // sparkles and rain but never fog.
+                if (config.UseParallaxFog)
+                {
+                    SetupParallaxFog();
+                }
                 return;
             }
 

@@ -73,4 +73,15 @@ public class LayerTests
         }
         Assert.Equal(config.UsePulsingGlow, scene.Layer("RenderLayer").Modulate != pulse);
     }
+
+    [Fact]
+    public void ALayerWithFogButNoFarTextureStillGetsItsFog()
+    {
+        var terrain = Scene.Start(7).Terrain;
+        terrain.GetLayerConfig(7).UseParallaxFog = true;
+
+        terrain.Call("SetupFarTileableParallax");
+
+        Assert.NotNull(terrain.GetNodeOrNull("ParallaxFogFrontContainer"));
+    }
 }
