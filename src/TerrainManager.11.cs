@@ -303,8 +303,8 @@ namespace MiningGame
                 else // Solid -> Update
                 {
                     updateCells.Add(pos);
-                    // Check if this tile has gold and needs to be tracked for oreLayer update
-                    if (_hasGold[texPos.X, texPos.Y])
+                    // Gold tiles, and dirty tiles that may have lost their gold, get an oreLayer update
+                    if (_hasGold[texPos.X, texPos.Y] || _dirtyTiles.Contains(pos))
                         goldCells.Add(pos);
                 }
             }
