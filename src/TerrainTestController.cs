@@ -118,7 +118,7 @@ public partial class TerrainTestController : Node
         }
 
         // Regenerate with new seed on R key press
-        if (@event is InputEventKey keyEvent && keyEvent.Pressed)
+        if (@event is InputEventKey keyEvent && keyEvent.Pressed && !keyEvent.Echo)
         {
             if (keyEvent.Keycode == Key.R)
             {

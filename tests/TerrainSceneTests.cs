@@ -164,6 +164,12 @@ public class TerrainSceneTests
 
         Assert.NotEqual(1234f, terrain.NoiseSeed);
         Assert.False(solidBefore.SetEquals(region.Where(terrain.IsSolid)));
+        // Holding R down sends echo presses after the first: they regenerate nothing more.
+        float seed = terrain.NoiseSeed;
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.R, Pressed = true, Echo = true });
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.R });
+        scene.Run("frames 1");
+        Assert.Equal(seed, terrain.NoiseSeed);
         scene.Run("frames 120");
         var box = region.Where(p => p.X is >= -40 and < 40 && p.Y < 60).ToList();
         Assert.True(box.Where(terrain.IsSolid).ToHashSet().SetEquals(scene.Cells("RenderLayer").Intersect(box)));

@@ -15,6 +15,7 @@ public partial class InputEventKey : InputEvent
 {
     public Key Keycode { get; set; }
     public bool Pressed { get; set; }
+    public bool Echo { get; set; }
 }
 
 public partial class InputEventMouseButton : InputEvent
