@@ -518,7 +518,7 @@ public partial class TerrainManager
 			// directly above this block.
 			foreach (var tilePos in new[] { new Vector2I(blockPos.X, blockPos.Y - 1), new Vector2I(blockPos.X - 1, blockPos.Y - 1) })
 			{
-				if (_groundDeco2x2Tiles.TryGetValue(tilePos, out Vector2I groundAnchor))
+				if (_groundDeco2x2Tiles.TryGetValue(tilePos, out Vector2I groundAnchor) && groundAnchor == tilePos)
 					Remove2x2GroundDeco(groundAnchor);
 			}
 		}
@@ -549,13 +549,15 @@ public partial class TerrainManager
 		// Crystal grass growing on top of this block
 		if (_crystalGrassTiles.Count > 0)
 		{
-			// Grass is removed only when its anchor row is the row directly above the block.
+			// Grass is removed only when its anchor row is the row directly above the block and it
+			// holds the tile directly above it.
 			for (int y = blockPos.Y - 1; y >= blockPos.Y - 3; y--)
 			{
 				for (int x = blockPos.X - 2; x <= blockPos.X + 2; x++)
 				{
 					Vector2I checkPos = new Vector2I(x, y);
-					if (_crystalGrassTiles.TryGetValue(checkPos, out Vector2I grassAnchor) && grassAnchor.Y + 1 == blockPos.Y)
+					if (_crystalGrassTiles.TryGetValue(checkPos, out Vector2I grassAnchor) && grassAnchor.Y + 1 == blockPos.Y
+						&& checkPos == new Vector2I(blockPos.X, blockPos.Y - 1))
 						RemoveCrystalGrass(grassAnchor);
 				}
 			}
@@ -565,14 +567,15 @@ public partial class TerrainManager
 		if (_mushroomDecoTiles.Count > 0)
 		{
 			// The search reaches 8 rows up and 3 columns to each side, so only mushrooms within
-			// that reach are removed. Only mushrooms whose anchor sits directly on this block are
-			// removed.
+			// that reach are removed. Only mushrooms whose anchor row stands on this block, found
+			// through their tile directly above it, are removed.
 			for (int y = blockPos.Y - 1; y >= blockPos.Y - 8; y--)
 			{
 				for (int x = blockPos.X - 3; x <= blockPos.X + 3; x++)
 				{
 					Vector2I checkPos = new Vector2I(x, y);
-					if (_mushroomDecoTiles.TryGetValue(checkPos, out Vector2I mushroomAnchor) && mushroomAnchor.Y + 1 == blockPos.Y)
+					if (_mushroomDecoTiles.TryGetValue(checkPos, out Vector2I mushroomAnchor) && mushroomAnchor.Y + 1 == blockPos.Y
+						&& checkPos == new Vector2I(blockPos.X, blockPos.Y - 1))
 						RemoveMushroomDeco(mushroomAnchor);
 				}
 			}
