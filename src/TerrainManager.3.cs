@@ -740,7 +740,7 @@ namespace MiningGame
 
                 // Align to the tile grid, then shift left by half the stream width.
                 float refined = Mathf.Round(wallX / TileSize) * TileSize - (lavaWidth * 0.5f);
-                var lavaSize = new Vector2(lavaWidth, endY);
+                var lavaSize = new Vector2(lavaWidth, endY - startY);
                 float streamSeed = NoiseSeed + i * 37f;
 
                 // Optional glow halo behind each stream
@@ -750,7 +750,7 @@ namespace MiningGame
                     // and the sprite is shifted left by glowRadius so it stays centred on the
                     // lava.
                     float glowRadius = Math.Max(64f, lavaWidth * 0.65f);
-                    var glowSize = new Vector2(lavaWidth + glowRadius * 2f, endY);
+                    var glowSize = new Vector2(lavaWidth + glowRadius * 2f, endY - startY);
 
                     var glowMaterial = new ShaderMaterial();
                     glowMaterial.Shader = glowShader;
@@ -777,7 +777,7 @@ namespace MiningGame
                 }
 
                 // The visual spans the lava footprint plus 12px on each side for the wobbling edges.
-                var lavaVisualSize = new Vector2(lavaWidth + 24f, endY);
+                var lavaVisualSize = new Vector2(lavaWidth + 24f, endY - startY);
                 // A deep duplicate gives each stream its own parameters. Setting them on the
                 // shared resource would give every stream the last stream's values.
                 var lavaMaterial = (ShaderMaterial)shaderMaterial.Duplicate(true);
