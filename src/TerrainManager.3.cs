@@ -822,7 +822,7 @@ namespace MiningGame
                     // it is placed at refined.
                     bubbleMaterial.SetShaderParameter("rise_speed_px", -58.925f);
                     bubbleMaterial.SetShaderParameter("drift_amount_px", 4.636f);
-                    bubbleMaterial.SetShaderParameter("density", ParallaxFogMidScroll);
+                    bubbleMaterial.SetShaderParameter("density", 0.55f);
                     bubbleMaterial.SetShaderParameter("seed", streamSeed);
                     bubbleMaterial.SetShaderParameter("use_lava_mask", true);
                     bubbleMaterial.SetShaderParameter("lavafall_width", 1f);
@@ -877,7 +877,7 @@ namespace MiningGame
                 new Color(0.42f, 0.04f, 0.00f, 0.82f),
                 new Color(0.74f, 0.10f, 0.00f, 0.86f),
                 new Color(0.95f, 0.24f, 0.02f, 0.90f),
-                new Color(1.00f, 0.50f, LavaTickInterval, 0.94f),
+                new Color(1.00f, 0.50f, 0.08f, 0.94f),
                 new Color(1.00f, 0.82f, 0.20f, 0.96f)
             };
 

@@ -947,15 +947,12 @@ public partial class TerrainManager : Node2D
         return validOrientations[0];
     }
 
-    /// <summary>
-    /// Walls use ParallaxFogMidScroll as their weight, so changing that value also changes how
-    /// often walls are chosen.
-    /// </summary>
+    /// <summary>Floors are picked most often, then ceilings, then walls.</summary>
     private float CrystalDecoOrientationPickWeight(CrystalDecoOrientation orientation) => orientation switch
     {
         CrystalDecoOrientation.Floor => 1f,
         CrystalDecoOrientation.Ceiling => 0.65f,
-        _ => ParallaxFogMidScroll,
+        _ => 0.55f,
     };
 
     /// <summary>Floor spawns at full density; ceilings and walls at reduced density.</summary>
