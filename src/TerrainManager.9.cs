@@ -175,6 +175,7 @@ public partial class TerrainManager : Node2D
         }
         
         float grassSpawnChance = CurrentLayer.GrassSpawnChance;
+        _decorationToBlock.Clear();
         
         // Skip if no grass
         if (grassSpawnChance <= 0)
@@ -182,8 +183,6 @@ public partial class TerrainManager : Node2D
             GD.Print($"[TerrainManager] No grass decorations for this layer");
             return;
         }
-        
-        _decorationToBlock.Clear();
         
         int grassCount = 0;
         

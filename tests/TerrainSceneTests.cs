@@ -200,6 +200,11 @@ public class TerrainSceneTests
         scene.Run("frames 120");
         var box = region.Where(p => p.X is >= -40 and < 40 && p.Y < 60).ToList();
         Assert.True(box.Where(terrain.IsSolid).ToHashSet().SetEquals(scene.Cells("RenderLayer").Intersect(box)));
+
+        // Regenerated on a layer without grass, the world keeps none of the last one's grass.
+        terrain.SetLayer(1);
+        scene.Run("key R", "frames 120");
+        Assert.DoesNotContain(terrain.GetNode<Node>("DecorationSprites").GetChildren().OfType<Sprite2D>(), s => s.Visible && s.Hframes > 1);
     }
 
     [Fact]
