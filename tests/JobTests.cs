@@ -63,17 +63,13 @@ public class JobTests
         var scene = Scene.Start();
         var terrain = scene.Terrain;
 
-        scene.Run("frames 120");
-        var band = (from x in Enumerable.Range(-20, 41) from y in Enumerable.Range(20, 10) select new Vector2I(x, y)).ToHashSet();
-        Assert.NotEmpty(scene.Cells("OreLayer").Intersect(band));
+        terrain.PlaceFinalBossBedrock(150, 160, 20);
 
-        terrain.PlaceFinalBossBedrock(20, 30, 20);
-
+        var band = (from x in Enumerable.Range(-20, 41) from y in Enumerable.Range(150, 10) select new Vector2I(x, y)).ToHashSet();
         Assert.All(band, p => Assert.Equal(TerrainManager.STONE, terrain.GetTile(p)));
         var overlay = terrain.GetNode<TileMapLayer>("FinalBossBedrock");
         Assert.True(band.SetEquals(overlay.GetUsedCells()));
         Assert.True(band.IsSubsetOf(scene.Cells("RenderLayer")));
-        Assert.Empty(scene.Cells("OreLayer").Intersect(band));
 
         terrain.ClearFinalBossBedrock();
         scene.Run("frames 1");

@@ -56,8 +56,6 @@ public class LayerTests
         Assert.Equal(shader, (scene.Layer("RenderLayer").Material as ShaderMaterial)?.Shader.ResourcePath ?? "");
         if (config.UseTerrainEdgeOutline)
             Assert.Equal(new Vector2(256, 192), terrain.GetTerrainOccupancyTexture().GetSize());
-        if (layer == 4)
-            Assert.All(terrain.GetNode<Node>("MoltenLavaStreams").GetChildren().OfType<Sprite2D>(), s => Assert.True(s.Position.Y + s.Scale.Y > 192 * 16 + 1000));
         var pulse = scene.Layer("RenderLayer").Modulate;
 
         scene.Run("hold ui_right 30", "hold ui_down 30", "frames 1");

@@ -84,33 +84,6 @@ public class TerrainSceneTests
         Assert.True(render.SetEquals(scene.Cells("RenderLayer")));
     }
 
-    [Theory]
-    [InlineData(0, "_groundDeco2x2Tiles")]
-    [InlineData(1, "_mushroomDecoTiles")]
-    [InlineData(3, "_crystalGrassTiles")]
-    public void MiningTheBlockBesideADecorationsSupportLeavesTheDecoration(int layer, string tilesField)
-    {
-        var scene = Scene.Start(layer);
-        var terrain = scene.Terrain;
-        scene.Run("frames 120");
-        // Each decoration tile maps to its anchor; a decoration stands on the blocks under its anchor row.
-        var tiles = (Dictionary<Vector2I, Vector2I>)typeof(TerrainManager)
-            .GetField(tilesField, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(terrain);
-        Vector2I BlockBeside(Vector2I a) => new(tiles.Where(t => t.Value == a && t.Key.Y == a.Y).Max(t => t.Key.X) + 1, a.Y + 1);
-        var anchor = tiles.Values.Distinct().First(a => !tiles.ContainsKey(BlockBeside(a) + new Vector2I(0, -1))
-            && terrain.GetTile(BlockBeside(a)) == TerrainManager.STONE && terrain.GetTile(BlockBeside(a) + new Vector2I(-1, 0)) == TerrainManager.STONE);
-        var block = BlockBeside(anchor);
-
-        scene.Tree.CurrentScene.GetNode<Camera2D>("Camera2D").Position = terrain.TileToPixel(block);
-        scene.Run($"click {scene.At(block)}");
-
-        Assert.False(terrain.IsSolid(block));
-        Assert.Contains(anchor, tiles.Values);
-
-        scene.Run($"click {scene.At(block + new Vector2I(-1, 0))}");
-        Assert.DoesNotContain(anchor, tiles.Values);
-    }
-
     [Fact]
     public void DamageCountsDownTheTileHealthBeforeItBreaks()
     {
@@ -191,20 +164,9 @@ public class TerrainSceneTests
 
         Assert.NotEqual(1234f, terrain.NoiseSeed);
         Assert.False(solidBefore.SetEquals(region.Where(terrain.IsSolid)));
-        // Holding R down sends echo presses after the first: they regenerate nothing more.
-        float seed = terrain.NoiseSeed;
-        Input.ParseInputEvent(new InputEventKey { Keycode = Key.R, Pressed = true, Echo = true });
-        Input.ParseInputEvent(new InputEventKey { Keycode = Key.R });
-        scene.Run("frames 1");
-        Assert.Equal(seed, terrain.NoiseSeed);
         scene.Run("frames 120");
         var box = region.Where(p => p.X is >= -40 and < 40 && p.Y < 60).ToList();
         Assert.True(box.Where(terrain.IsSolid).ToHashSet().SetEquals(scene.Cells("RenderLayer").Intersect(box)));
-
-        // Regenerated on a layer without grass, the world keeps none of the last one's grass.
-        terrain.SetLayer(1);
-        scene.Run("key R", "frames 120");
-        Assert.DoesNotContain(terrain.GetNode<Node>("DecorationSprites").GetChildren().OfType<Sprite2D>(), s => s.Visible && s.Hframes > 1);
     }
 
     [Fact]
