@@ -147,7 +147,7 @@ namespace MiningGame
             _floatingParticles.ZIndex = -18;
             _floatingParticles.TopLevel = true;
             
-            _floatingParticles.Amount = POOL_INITIAL_SIZE;
+            _floatingParticles.Amount = 150;
             _floatingParticles.Lifetime = 8.0;
             // Preprocess simulates 4 s ahead of time, so the screen already has dust on the first
             // frame instead of filling in.

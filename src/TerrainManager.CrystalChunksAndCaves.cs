@@ -58,7 +58,7 @@ public partial class TerrainManager : Node2D
 			float baseAngle = i * (Mathf.Pi * 2f / shardCount);
 			float jitter = (float)rng.NextDouble() * 0.7f - 0.35f;
 			float angle = baseAngle + jitter;
-			float distance = 90f + (float)rng.NextDouble() * DecorationCullHysteresis;
+			float distance = 90f + (float)rng.NextDouble() * 80f;
 			Vector2 velocity = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * distance;
 			velocity.Y -= 60f; // slight upward bias
 			float spin = ((float)rng.NextDouble() - 0.5f) * Mathf.Pi * 6f;
@@ -761,7 +761,7 @@ public partial class TerrainManager : Node2D
 		float depthT = Mathf.Clamp((depth - 12) / 110f, 0f, 0.16f);
 		float cavernValue = (cavernNoise.GetNoise2D(worldX, depth * 0.82f) + 1f) * 0.5f;
 		float detail = (detailNoise.GetNoise2D(worldX, depth) + 1f) * 0.5f;
-		float openness = cavernValue * WaterfallUnderwaterPitch + detail * 0.22f;
+		float openness = cavernValue * 0.78f + detail * 0.22f;
 		float openThreshold = 0.56f - depthT;
 		bool isOpen = openness > openThreshold;
 
@@ -846,10 +846,10 @@ public partial class TerrainManager : Node2D
 		// Some rooms have cut corners.
 		float leftCut = 2 + MoltenJitter(cellX, cellY, 31, 0, 3);
 		float rightCut = 2 + MoltenJitter(cellX, cellY, 32, 0, 3);
-		bool cutTopLeft = Hash(cellX * 9.1f + NoiseSeed, cellY * 4.7f + 1) < ParallaxFogMidScroll;
-		bool cutTopRight = Hash(cellX * 9.1f + NoiseSeed, cellY * 4.7f + 2) < ParallaxFogMidScroll;
-		bool cutBottomLeft = Hash(cellX * 9.1f + NoiseSeed, cellY * 4.7f + 3) < WaterAudioFadeTime;
-		bool cutBottomRight = Hash(cellX * 9.1f + NoiseSeed, cellY * 4.7f + 4) < WaterAudioFadeTime;
+		bool cutTopLeft = Hash(cellX * 9.1f + NoiseSeed, cellY * 4.7f + 1) < 0.55f;
+		bool cutTopRight = Hash(cellX * 9.1f + NoiseSeed, cellY * 4.7f + 2) < 0.55f;
+		bool cutBottomLeft = Hash(cellX * 9.1f + NoiseSeed, cellY * 4.7f + 3) < 0.45f;
+		bool cutBottomRight = Hash(cellX * 9.1f + NoiseSeed, cellY * 4.7f + 4) < 0.45f;
 
 		if (cutTopLeft && (localX - left) + (localY - top) < leftCut) return false;
 		if (cutTopRight && (right - localX) + (localY - top) < rightCut) return false;

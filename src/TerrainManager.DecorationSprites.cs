@@ -460,7 +460,7 @@ namespace MiningGame
             var layer = CurrentLayer;
             EnsureGlowHalo(sprite,
                 layer.DecorationGlowColor,
-                layer.DecorationGlowIntensity * ParallaxFogMidScroll,
+                layer.DecorationGlowIntensity * 0.55f,
                 layer.DecorationGlowScale * 0.7f,
                 crystal.PixelW, crystal.PixelH);
             _decorationSprites[anchorPos] = sprite;

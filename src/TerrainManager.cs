@@ -541,9 +541,7 @@ public partial class TerrainManager : Node2D
         if (ignoreMask)
         {
             material.SetShaderParameter("base_color", new Vector3(0.035f, 0.04f, 0.095f));
-            // The nebula intensity reuses the mid-fog scroll constant, so changing
-            // ParallaxFogMidScroll also changes this shading.
-            material.SetShaderParameter("nebula_intensity", ParallaxFogMidScroll);
+            material.SetShaderParameter("nebula_intensity", 0.55f);
             material.SetShaderParameter("nebula_scale", 0.0045f);
             material.SetShaderParameter("star_strength", 0f);
             material.SetShaderParameter("edge_outline", false);
@@ -865,7 +863,7 @@ public partial class TerrainManager : Node2D
 
         // Only run the per-decoration distance scan when the player has moved
         // meaningfully. Throttle to a small movement threshold.
-        if (_lastDecorationUpdatePos.DistanceTo(playerPos) < AirBubbleRadiusPx) { return; }
+        if (_lastDecorationUpdatePos.DistanceTo(playerPos) < 32f) { return; }
         _lastDecorationUpdatePos = playerPos;
 
         // Integer truncation rounds toward zero, so negative positions map one tile off from floor
