@@ -1094,13 +1094,13 @@ public partial class TerrainManager : Node2D
 				Name = "WaterfallAmbience",
 				Bus = WaterAmbienceBus,
 				Stream = waterfallStream,
-				VolumeDb = -6f,
+				VolumeDb = WaterfallSurfaceDb,
 				PitchScale = 1f,
 				Autoplay = false
 			};
 			AddChild(_waterfallAmbientPlayer);
 			_waterfallAmbientPlayer.Play();
-			_waterfallBaseDb = -6f;
+			_waterfallBaseDb = WaterfallSurfaceDb;
 			GD.Print($"[TerrainManager] Waterfall ambience playing ({_waterfallSoundXPositions.Count} source(s))");
 		}
 		else

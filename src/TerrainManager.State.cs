@@ -41,7 +41,7 @@ public partial class TerrainManager : Node2D
     private Dictionary<Vector2I, Node2D> _crystalSpinningRays = new();
     private Dictionary<Vector2I, int> _crystalCurrentMilestone = new();
     private readonly List<float> _waterfallSoundXPositions = new();
-    private float _waterfallBaseDb = -6f;
+    private float _waterfallBaseDb = WaterfallSurfaceDb;
     private bool _waterfallUseDistance = true;
     private float _farParallaxScrollScale = 0.7f;
     private float _farParallax2ScrollScale = 0.4f;

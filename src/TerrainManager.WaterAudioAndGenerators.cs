@@ -70,7 +70,7 @@ public partial class TerrainManager : Node2D
         if (_underwaterAmbientPlayer != null)
         {
             _underwaterAmbientPlayer.CreateTween()
-                .TweenProperty(_underwaterAmbientPlayer, "volume_db", -4f, WaterAudioFadeTime)
+                .TweenProperty(_underwaterAmbientPlayer, "volume_db", UnderwaterAmbientDb, WaterAudioFadeTime)
                 .SetTrans(Tween.TransitionType.Sine)
                 .SetEase(Tween.EaseType.Out);
         }
@@ -83,7 +83,7 @@ public partial class TerrainManager : Node2D
         if (_waterfallAmbientPlayer != null)
         {
             _waterfallAmbientPlayer.CreateTween()
-                .TweenMethod(Callable.From<float>(SetWaterfallBaseDb), _waterfallBaseDb, -6f, WaterAudioFadeTime)
+                .TweenMethod(Callable.From<float>(SetWaterfallBaseDb), _waterfallBaseDb, WaterfallSurfaceDb, WaterAudioFadeTime)
                 .SetTrans(Tween.TransitionType.Sine)
                 .SetEase(Tween.EaseType.Out);
             _waterfallAmbientPlayer.CreateTween()
@@ -154,7 +154,7 @@ public partial class TerrainManager : Node2D
             // Above water with sound effect still playing
             float normalized = Mathf.Clamp(minDistance / WaterfallMaxDistancePx, 0f, 1f);
             // Above water the falloff is linear and mild, at most 8 dB below the base volume.
-            float volumeAdjust = -8f * normalized; // Reduce by up to 8dB as distance increases
+            float volumeAdjust = WaterfallDistanceAttenDb * normalized; // Reduce by up to 8dB as distance increases
             _waterfallAmbientPlayer.VolumeDb = _waterfallBaseDb + volumeAdjust;
         }
     }
@@ -654,7 +654,7 @@ public partial class TerrainManager : Node2D
         // Create a separate noise generator for background tiles
         FastNoiseLite bgNoise = new FastNoiseLite();
         bgNoise.NoiseType = FastNoiseLite.NoiseTypeEnum.Perlin;
-        bgNoise.Seed = (int)(NoiseSeed + 12345); // Use a different seed for background
+        bgNoise.Seed = (int)(NoiseSeed + BackgroundSeedOffset); // Use a different seed for background
         bgNoise.Frequency = 0.02f; // Less frequent than ground tiles
         bgNoise.FractalOctaves = 3;
 
@@ -783,7 +783,7 @@ public partial class TerrainManager : Node2D
         _crystalChunksGenerated = true;
 
         // Only generate chunks for layers 0-7
-        if (CurrentLayerIndex > 7)
+        if (CurrentLayerIndex > MaxCrystalChunkLayerIndex)
         {
             GD.Print($"[TerrainManager] Layer {CurrentLayerIndex} - no crystal chunks (only layers 0-7 have them)");
             return;
@@ -1050,6 +1050,6 @@ public partial class TerrainManager : Node2D
         {
             return (int)playerUpgrades.Call("get_chunks_required_for_layer", CurrentLayerIndex);
         }
-        return 5; // Default chunk requirement
+        return CrystalChunksRequiredForPickaxeUpgrade; // Default chunk requirement
     }
 }
