@@ -1035,8 +1035,8 @@ public partial class TerrainManager : Node2D
 		// Chunks are 8 tiles square, and Math.Floor on the float makes negative coordinates round
 		// down. For example X = -3 maps to chunk -1, where integer division would give 0.
 		Vector2I chunkPos = new Vector2I(
-			(int)Math.Floor(localPos.X / 8f),
-			(int)Math.Floor(localPos.Y / 8f));
+			(int)Math.Floor(localPos.X / (float)ChunkSize),
+			(int)Math.Floor(localPos.Y / (float)ChunkSize));
 
 		if (!_lavaByChunk.ContainsKey(chunkPos))
 			_lavaByChunk[chunkPos] = new List<Vector2I>();

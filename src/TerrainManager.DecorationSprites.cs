@@ -38,9 +38,9 @@ namespace MiningGame
             HashSet<Vector2I> processedCrystalDecos = new();
             HashSet<Vector2I> processedCrystalGrass = new();
             HashSet<Vector2I> processedMushrooms = new();
-            for (int x = startX; x < startX + 8; x++)
+            for (int x = startX; x < startX + ChunkSize; x++)
             {
-                for (int y = startY; y < startY + 8; y++)
+                for (int y = startY; y < startY + ChunkSize; y++)
                 {
                     var texPos = new Vector2I(x, y);
                     // A tile that already has a sprite is skipped, so calling this again for a
@@ -560,11 +560,11 @@ namespace MiningGame
         {
             if (_renderLayer == null) return;
             // Chunks are 8x8 tiles, matching the loop in LoadChunkDecorations.
-            var startX = chunkPos.X * 8;
-            var startY = chunkPos.Y * 8;
-            for (int cx = startX; cx < startX + 8; cx++)
+            var startX = chunkPos.X * ChunkSize;
+            var startY = chunkPos.Y * ChunkSize;
+            for (int cx = startX; cx < startX + ChunkSize; cx++)
             {
-                for (int cy = startY; cy < startY + 8; cy++)
+                for (int cy = startY; cy < startY + ChunkSize; cy++)
                 {
                     var texPos = new Vector2I(cx, cy);
                     _renderLayer.SetCell(texPos, -1, default, 0);

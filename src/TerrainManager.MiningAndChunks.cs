@@ -451,8 +451,8 @@ namespace MiningGame
             // floor(-0.125) = -1, while integer division would give chunk 0. Chunks are 8 tiles
             // wide.
             Vector2I currentChunk = new Vector2I(
-                (int)Math.Floor(playerTile.X / 8f),
-                (int)Math.Floor(playerTile.Y / 8f)
+                (int)Math.Floor(playerTile.X / (float)ChunkSize),
+                (int)Math.Floor(playerTile.Y / (float)ChunkSize)
             );
 
             // Streaming is recalculated only when the player crosses a chunk border.
@@ -522,15 +522,15 @@ namespace MiningGame
             if (_renderLayer == null) return;
 
             // A chunk covers world tiles from chunkPos * 8 up to chunkPos * 8 + 7 on both axes.
-            int startX = chunkPos.X * 8;
-            int startY = chunkPos.Y * 8;
+            int startX = chunkPos.X * ChunkSize;
+            int startY = chunkPos.Y * ChunkSize;
 
             var terrainCells = new List<Vector2I>();
             int goldTileCount = 0;
 
-            for (int x = startX; x < startX + 8; x++)
+            for (int x = startX; x < startX + ChunkSize; x++)
             {
-                for (int y = startY; y < startY + 8; y++)
+                for (int y = startY; y < startY + ChunkSize; y++)
                 {
                     Vector2I pos = new Vector2I(x, y);
                     Vector2I texPos = WorldToTex(pos);
@@ -676,9 +676,9 @@ namespace MiningGame
             }
 
             int tilesLoaded = 0;
-            for (int x = startX; x < startX + 8; x++)
+            for (int x = startX; x < startX + ChunkSize; x++)
             {
-                for (int y = startY; y < startY + 8; y++)
+                for (int y = startY; y < startY + ChunkSize; y++)
                 {
                     Vector2I pos = new Vector2I(x, y);
                     Vector2I texPos = WorldToTex(pos);
@@ -762,9 +762,9 @@ namespace MiningGame
             if (_backgroundLayer2 == null || _backgroundTiles2 == null) return;
             if (_backgroundLayer2.TileSet == null) return;
 
-            for (int x = startX; x < startX + 8; x++)
+            for (int x = startX; x < startX + ChunkSize; x++)
             {
-                for (int y = startY; y < startY + 8; y++)
+                for (int y = startY; y < startY + ChunkSize; y++)
                 {
                     Vector2I pos = new Vector2I(x, y);
                     Vector2I texPos = WorldToTex(pos);
@@ -815,9 +815,9 @@ namespace MiningGame
             if (_solidBackgroundLayer == null) return;
             Vector2I bgCoords = CurrentLayer.BackgroundTileCoords;
 
-            for (int x = startX; x < startX + 8; x++)
+            for (int x = startX; x < startX + ChunkSize; x++)
             {
-                for (int y = startY; y < startY + 8; y++)
+                for (int y = startY; y < startY + ChunkSize; y++)
                 {
                     Vector2I worldPos = new Vector2I(x, y);
                     // The surface height depends only on x, so every row of a column uses the same

@@ -336,10 +336,10 @@ public partial class TerrainManager
 
 		// Chunks are 8 tiles on a side. The extra 10-tile margin lets a structure near a chunk
 		// edge spawn when a neighbouring chunk loads.
-		int minTileX = chunkPos.X * 8;
-		int minTileY = chunkPos.Y * 8;
-		int maxTileX = minTileX + 8;
-		int maxTileY = minTileY + 8;
+		int minTileX = chunkPos.X * ChunkSize;
+		int minTileY = chunkPos.Y * ChunkSize;
+		int maxTileX = minTileX + ChunkSize;
+		int maxTileY = minTileY + ChunkSize;
 
 		 // Also check pending structures in case structure is at chunk boundary
 		foreach (var (pos, structureIndex) in _structureSpawns)
