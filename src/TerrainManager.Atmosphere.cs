@@ -415,7 +415,7 @@ namespace MiningGame
 
             var texPos = WorldToTex(tilePos);
             // Only a tile value of 0 counts as open. Bugs must not spawn inside solid ground.
-            return IsValidTexPos(texPos) && _tiles[texPos.X, texPos.Y] == 0;
+            return IsValidTexPos(texPos) && _tiles[texPos.X, texPos.Y] == EMPTY;
         }
 
         private void UpdateAmbientBugs(float delta)

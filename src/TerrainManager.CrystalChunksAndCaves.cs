@@ -314,7 +314,7 @@ public partial class TerrainManager : Node2D
 		var sw = Stopwatch.StartNew();
 		var passTimes = new System.Text.StringBuilder();
 
-		int maxHealth = GetMaxHealth(1);
+		int maxHealth = GetMaxHealth(STONE);
 		// Step 1: Solid tiles become dirt, the rest air.
 		for (int worldX = 0; worldX < WorldWidth; worldX++)
 		{
@@ -326,12 +326,12 @@ public partial class TerrainManager : Node2D
 			{
 				if (CalculateIsSolid(mapX, mapY))
 				{
-					_tiles[worldX, mapY] = 1;  // Dirt
+					_tiles[worldX, mapY] = STONE;
 					_health[worldX, mapY] = maxHealth;
 				}
 				else
 				{
-					_tiles[worldX, mapY] = 0;  // Air
+					_tiles[worldX, mapY] = EMPTY;
 					_health[worldX, mapY] = 0;
 				}
 
@@ -437,7 +437,7 @@ public partial class TerrainManager : Node2D
 		lowCeilingPillar.Seed = (int)(NoiseSeed + 2500);
 		lowCeilingPillar.Frequency = 0.06f;
 
-		int maxHealth = GetMaxHealth(1);
+		int maxHealth = GetMaxHealth(STONE);
 		for (int worldX = 0; worldX < WorldWidth; worldX++)
 		{
 			PumpOsEvents();
@@ -453,7 +453,7 @@ public partial class TerrainManager : Node2D
 				// Above surface = air
 				if (mapY < surfaceHeight)
 				{
-					_tiles[worldX, worldY] = 0;
+					_tiles[worldX, worldY] = EMPTY;
 					_health[worldX, worldY] = 0;
 					_hasGold[worldX, worldY] = false;
 					continue;
@@ -462,7 +462,7 @@ public partial class TerrainManager : Node2D
 				// Outside map bounds = air
 				if (mapX < MapLeft || mapX >= MapRight || mapY >= MapHeight)
 				{
-					_tiles[worldX, worldY] = 0;
+					_tiles[worldX, worldY] = EMPTY;
 					_health[worldX, worldY] = 0;
 					_hasGold[worldX, worldY] = false;
 					continue;
@@ -515,12 +515,12 @@ public partial class TerrainManager : Node2D
 
 				if (isSolid)
 				{
-					_tiles[worldX, worldY] = 1;  // Dirt/crystal rock
+					_tiles[worldX, worldY] = STONE;
 					_health[worldX, worldY] = maxHealth;
 				}
 				else
 				{
-					_tiles[worldX, worldY] = 0;  // Air (open cavern)
+					_tiles[worldX, worldY] = EMPTY;
 					_health[worldX, worldY] = 0;
 				}
 
@@ -618,11 +618,11 @@ public partial class TerrainManager : Node2D
 				if (!shouldCarve)
 					continue;
 
-				// Air is skipped so it is not counted, and tile type 3 is kept as it is.
-				if (_tiles[worldX, worldY] == 0 || _tiles[worldX, worldY] == 3)
+				// Air is skipped so it is not counted, and clouds are kept as they are.
+				if (_tiles[worldX, worldY] == EMPTY || _tiles[worldX, worldY] == CLOUD)
 					continue;
 
-				_tiles[worldX, worldY] = 0;
+				_tiles[worldX, worldY] = EMPTY;
 				_health[worldX, worldY] = 0;
 				_hasGold[worldX, worldY] = false;
 				carved++;
@@ -683,7 +683,7 @@ public partial class TerrainManager : Node2D
 				// Above surface = open sky for this sparser layer.
 				if (mapY < surfaceHeight)
 				{
-					_tiles[worldX, worldY] = 0;
+					_tiles[worldX, worldY] = EMPTY;
 					_health[worldX, worldY] = 0;
 					_hasGold[worldX, worldY] = false;
 					continue;
@@ -692,7 +692,7 @@ public partial class TerrainManager : Node2D
 				// Outside map bounds = air.
 				if (mapX < MapLeft || mapX >= MapRight || mapY >= MapHeight)
 				{
-					_tiles[worldX, worldY] = 0;
+					_tiles[worldX, worldY] = EMPTY;
 					_health[worldX, worldY] = 0;
 					_hasGold[worldX, worldY] = false;
 					continue;
@@ -704,14 +704,14 @@ public partial class TerrainManager : Node2D
 				bool isMoltenCave = IsMoltenCaveTile(mapX, depthBelowSurface, moltenCavern, moltenHeat, moltenDetail, moltenPocket);
 				if (!isMoltenCave)
 				{
-					_tiles[worldX, worldY] = 1;
+					_tiles[worldX, worldY] = STONE;
 					// Unlike the other generators, health is looked up per solid tile instead of
 					// being cached once.
-					_health[worldX, worldY] = GetMaxHealth(1);
+					_health[worldX, worldY] = GetMaxHealth(STONE);
 				}
 				else
 				{
-					_tiles[worldX, worldY] = 0;
+					_tiles[worldX, worldY] = EMPTY;
 					_health[worldX, worldY] = 0;
 				}
 				_hasGold[worldX, worldY] = false;
@@ -920,12 +920,12 @@ public partial class TerrainManager : Node2D
 		{
 			// Find the lowest air tile resting on solid ground in this column
 			colSurfaceY[worldX] = -1;
-			// Scans bottom-up, so the lowest floor in the column wins. Tile type 3 below does not
-			// count as ground. Columns 0 and WorldWidth-1 are never scanned, so they keep -1 and
+			// Scans bottom-up, so the lowest floor in the column wins. A cloud below does not count
+			// as ground. Columns 0 and WorldWidth-1 are never scanned, so they keep -1 and
 			// stay inactive.
 			for (int y = WorldHeight - 2; y >= 1; y--)
 			{
-				if (_tiles[worldX, y] == 0 && _tiles[worldX, y + 1] != 0 && _tiles[worldX, y + 1] != 3)
+				if (_tiles[worldX, y] == EMPTY && _tiles[worldX, y + 1] != EMPTY && _tiles[worldX, y + 1] != CLOUD)
 				{
 					colSurfaceY[worldX] = y;
 					break;
@@ -1003,7 +1003,7 @@ public partial class TerrainManager : Node2D
 						// through rock.
 						for (int yy = colSurfaceY[x]; yy > lavaLimitY && yy >= 1; yy--)
 						{
-							if (_tiles[x, yy] != 0) break; // Hit solid tile
+							if (_tiles[x, yy] != EMPTY) break; // Hit solid tile
 
 							// Converts back to map X here. RecordLavaPosition adds WorldOffsetX
 							// again only to build the key.

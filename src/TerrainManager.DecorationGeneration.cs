@@ -83,7 +83,7 @@ public partial class TerrainManager : Node2D
                     if (isCapArea)
                     {
                         capTotalCount++;
-                        if (_tiles[tx, ty] == 0) stoneCount++; // Count empty areas
+                        if (_tiles[tx, ty] == EMPTY) stoneCount++; // Count empty areas
                     }
                     
                     // Stem check
@@ -92,7 +92,7 @@ public partial class TerrainManager : Node2D
                     if (isStemArea)
                     {
                         stemTotalCount++;
-                        if (_tiles[tx, ty] == 1) stemStoneCount++; // Count stone areas
+                        if (_tiles[tx, ty] == STONE) stemStoneCount++; // Count stone areas
                     }
                 }
             }
@@ -135,15 +135,15 @@ public partial class TerrainManager : Node2D
                     // the cap stays cap tiles.
                     if (isCap)
                     {
-                        _tiles[tx, ty] = 5; // Mushroom platform
+                        _tiles[tx, ty] = MUSHROOM_CAP; // Mushroom platform
                         // Health is reset together with the type, so a carved tile never keeps the
                         // health of the stone it replaced.
-                        _health[tx, ty] = GetMaxHealth(5);
+                        _health[tx, ty] = GetMaxHealth(MUSHROOM_CAP);
                     }
                     else if (isStem)
                     {
-                        _tiles[tx, ty] = 6; // Mushroom stem
-                        _health[tx, ty] = GetMaxHealth(6);
+                        _tiles[tx, ty] = MUSHROOM_STEM; // Mushroom stem
+                        _health[tx, ty] = GetMaxHealth(MUSHROOM_STEM);
                     }
                 }
             }
@@ -192,11 +192,11 @@ public partial class TerrainManager : Node2D
             for (int y = 0; y < WorldHeight - 1; y++)
             {
                 // Only place decorations on empty tiles
-                if (_tiles[x, y] != 0) continue; // Must be empty
+                if (_tiles[x, y] != EMPTY) continue; // Must be empty
                 
                 // Check if tile below is stone (solid surface)
                 byte belowTile = _tiles[x, y + 1];
-                if (belowTile == 0 || belowTile == (byte)TileType.Bedrock)
+                if (belowTile == EMPTY || belowTile == CLOUD)
                     continue; // Must have solid stone below
 
                 // Keys use texture space, which is the world column minus WorldOffsetX; all
@@ -249,11 +249,11 @@ public partial class TerrainManager : Node2D
             {
                 // Must have solid ground below
                 byte belowTile = _tiles[x, y + 1];
-                if (belowTile == 0 || belowTile == (byte)TileType.Bedrock)
+                if (belowTile == EMPTY || belowTile == CLOUD)
                     continue;
                 
                 // Must be empty
-                if (_tiles[x, y] != 0) continue;
+                if (_tiles[x, y] != EMPTY) continue;
                 
                 int texX = x - WorldOffsetX;
                 int texY = y;
@@ -299,7 +299,7 @@ public partial class TerrainManager : Node2D
                     // texY equals y here, so this indexes the row under the anchor for each
                     // footprint column.
                     byte below = _tiles[checkX, texY + 1];
-                    if (below == 0 || below == (byte)TileType.Bedrock)
+                    if (below == EMPTY || below == CLOUD)
                         { canPlace = false; break; }
                 }
                 
@@ -315,7 +315,7 @@ public partial class TerrainManager : Node2D
                         if (checkX >= WorldWidth) { canPlace = false; break; }
                         if (checkY >= 0)
                         {
-                            if (_tiles[checkX, checkY] != 0) { canPlace = false; break; }
+                            if (_tiles[checkX, checkY] != EMPTY) { canPlace = false; break; }
                             // Also check no other decos in this spot
                             var checkAnchor = new Vector2I(checkX - WorldOffsetX, checkY);
                             if (_decorationToBlock.ContainsKey(checkAnchor) || _groundDeco2x2Tiles.ContainsKey(checkAnchor) ||
@@ -382,7 +382,7 @@ public partial class TerrainManager : Node2D
                 if (y >= WorldHeight) return false;
                 // Rows above the world are treated as open space, matching the footprint check.
                 if (y < 0 || y == footprintBottomY) continue;
-                if (_tiles[texCol, y] != 0) return false;
+                if (_tiles[texCol, y] != EMPTY) return false;
             }
         }
 
@@ -412,7 +412,7 @@ public partial class TerrainManager : Node2D
             int firstSolid = -1;
             for (int y = 0; y < WorldHeight - 1; y++)
             {
-                if (_tiles[x, y] != 0) { firstSolid = y; break; }
+                if (_tiles[x, y] != EMPTY) { firstSolid = y; break; }
             }
             // Columns that are solid at the very top or have no solid tile in the scanned rows are
             // skipped, since no open tile sits above a surface there.
@@ -421,7 +421,7 @@ public partial class TerrainManager : Node2D
             int anchorY = firstSolid - 1;
             // Always true after the scan above, which found firstSolid as the first non-empty
             // tile.
-            if (_tiles[x, anchorY] != 0) continue;
+            if (_tiles[x, anchorY] != EMPTY) continue;
 
             int texX = x - WorldOffsetX;
             Vector2I anchorPos = new Vector2I(texX, anchorY);
@@ -489,7 +489,7 @@ public partial class TerrainManager : Node2D
             if (checkX >= WorldWidth) return false;
             // Reads the row below the anchor, so callers must keep anchorY below WorldHeight - 1.
             byte below = _tiles[checkX, anchorY + 1];
-            if (below == 0 || below == (byte)TileType.Bedrock)
+            if (below == EMPTY || below == CLOUD)
                 return false;
         }
 
@@ -502,7 +502,7 @@ public partial class TerrainManager : Node2D
                 if (checkX >= WorldWidth) return false;
                 if (checkY >= 0)
                 {
-                    if (_tiles[checkX, checkY] != 0) return false;
+                    if (_tiles[checkX, checkY] != EMPTY) return false;
                     var checkAnchor = new Vector2I(checkX - WorldOffsetX, checkY);
                     if (_decorationToBlock.ContainsKey(checkAnchor) || _groundDeco2x2Tiles.ContainsKey(checkAnchor) ||
                         _crystalDecoTiles.ContainsKey(checkAnchor) || _crystalGrassTiles.ContainsKey(checkAnchor) ||
@@ -557,13 +557,12 @@ public partial class TerrainManager : Node2D
             for (int y = 1; y < WorldHeight; y++)
             {
                 // Must be empty
-                if (_tiles[x, y] != 0) continue;
+                if (_tiles[x, y] != EMPTY) continue;
                 
                 // Must have stone above (ceiling)
                 byte aboveTile = _tiles[x, y - 1];
-                // Tile type 3 is used as bedrock here and in the 2x2 check, so chains never hang
-                // from it.
-                if (aboveTile == 0 || aboveTile == 3) continue; // No air above or bedrock
+                // Chains never hang from a cloud, as 2x2 decorations never stand on one.
+                if (aboveTile == EMPTY || aboveTile == CLOUD) continue; // No air above or cloud
 
                 int texX = x - WorldOffsetX;
                 int texY = y;
@@ -584,7 +583,7 @@ public partial class TerrainManager : Node2D
                 // whichever comes first.
                 for (int checkY = y; checkY < WorldHeight && checkY < y + desiredLength; checkY++)
                 {
-                    if (_tiles[x, checkY] != 0) break;
+                    if (_tiles[x, checkY] != EMPTY) break;
                     availableSpace++;
                 }
                 
@@ -672,10 +671,10 @@ public partial class TerrainManager : Node2D
             {
                 byte ground0 = _tiles[x, y + 1];
                 byte ground1 = _tiles[x + 1, y + 1];
-                // Both ground tiles must be solid and neither may be bedrock (type 3).
-                if (ground0 == 0 || ground0 == 3 || ground1 == 0 || ground1 == 3)
+                // Both ground tiles must be solid and neither may be a cloud.
+                if (ground0 == EMPTY || ground0 == CLOUD || ground1 == EMPTY || ground1 == CLOUD)
                     continue;
-                if (_tiles[x, y] != 0 || _tiles[x + 1, y] != 0 || _tiles[x, y - 1] != 0 || _tiles[x + 1, y - 1] != 0)
+                if (_tiles[x, y] != EMPTY || _tiles[x + 1, y] != EMPTY || _tiles[x, y - 1] != EMPTY || _tiles[x + 1, y - 1] != EMPTY)
                     continue;
                 
                 int texX = x - WorldOffsetX;
@@ -759,7 +758,7 @@ public partial class TerrainManager : Node2D
             for (int y = 1; y < WorldHeight - 1; y++)
             {
                 // Must be empty to place crystal
-                if (_tiles[x, y] != 0) continue;
+                if (_tiles[x, y] != EMPTY) continue;
                 
                 int texX = x - WorldOffsetX;
                 int texY = y;
@@ -816,7 +815,7 @@ public partial class TerrainManager : Node2D
 
     private bool CanPlaceCrystalDeco(int texX, int texY, CrystalDecoDef crystal, CrystalDecoOrientation orientation)
     {
-        // Support tiles must all be in bounds and solid, and none may be bedrock.
+        // Support tiles must all be in bounds and solid, and none may be a cloud.
         foreach (Vector2I supportTile in GetCrystalDecoSupportLocalTiles(crystal, orientation))
         {
             int checkX = texX + supportTile.X;
@@ -825,7 +824,7 @@ public partial class TerrainManager : Node2D
                 return false;
 
             byte tile = _tiles[checkX, checkY];
-            if (tile == 0 || tile == (byte)TileType.Bedrock)
+            if (tile == EMPTY || tile == CLOUD)
                 return false;
         }
 
@@ -837,7 +836,7 @@ public partial class TerrainManager : Node2D
             // bottom of the world.
             if (checkX < 0 || checkX >= WorldWidth || checkY >= WorldHeight - 1)
                 return false;
-            if (checkY >= 0 && _tiles[checkX, checkY] != 0)
+            if (checkY >= 0 && _tiles[checkX, checkY] != EMPTY)
                 return false;
 
             if (checkY >= 0)
@@ -920,7 +919,7 @@ public partial class TerrainManager : Node2D
                 if (y >= WorldHeight) return false;
                 // The support row is skipped because it is solid by design.
                 if (y < 0 || y == supportY) continue;
-                if (_tiles[texCol, y] != 0) return false;
+                if (_tiles[texCol, y] != EMPTY) return false;
             }
         }
 

@@ -32,7 +32,7 @@ namespace MiningGame
                 return new Vector3I(-1, 0, 1);
 
             byte tileType = _tiles[texPos.X, texPos.Y];
-            if (tileType == 0)
+            if (tileType == EMPTY)
                 return new Vector3I(-1, 0, 1);
 
             return new Vector3I(
@@ -62,7 +62,7 @@ namespace MiningGame
                 return false;
 
             byte tileType = _tiles[texPos.X, texPos.Y];
-            if (tileType == 0)
+            if (tileType == EMPTY)
                 return false;
 
             // The ore check runs before any health change, so a bounced hit leaves the block
@@ -75,7 +75,7 @@ namespace MiningGame
 
             // Crystal blocks ignore the damage amount: every call counts as exactly one hit, and
             // health is not touched.
-            if (tileType == 8)
+            if (tileType == CRYSTAL_CHUNK)
             {
                 // Crystal tile requires 20 hits
                 _crystalHits[texPos.X, texPos.Y]++;
@@ -134,12 +134,12 @@ namespace MiningGame
             // reports what the block was.
             byte originalType = _tiles[texPos.X, texPos.Y];
             // Air returns early, so clearing the same cell twice emits TileCleared only once.
-            if (originalType == 0)
+            if (originalType == EMPTY)
                 return;
 
             bool hadGold = _hasGold[texPos.X, texPos.Y];
 
-            _tiles[texPos.X, texPos.Y] = 0;
+            _tiles[texPos.X, texPos.Y] = EMPTY;
             _health[texPos.X, texPos.Y] = 0;
             _hasGold[texPos.X, texPos.Y] = false;
             _hasSecondaryGold[texPos.X, texPos.Y] = false;
@@ -175,14 +175,14 @@ namespace MiningGame
                     continue;
 
                 byte originalType = _tiles[texPos.X, texPos.Y];
-                if (originalType == 0)
+                if (originalType == EMPTY)
                     continue;
 
                 bool hadGold = _hasGold[texPos.X, texPos.Y];
 
                 // As in ClearTile, the original type and gold flag must be captured before these
                 // resets.
-                _tiles[texPos.X, texPos.Y] = 0;
+                _tiles[texPos.X, texPos.Y] = EMPTY;
                 _health[texPos.X, texPos.Y] = 0;
                 _hasGold[texPos.X, texPos.Y] = false;
                 _hasSecondaryGold[texPos.X, texPos.Y] = false;
@@ -218,8 +218,8 @@ namespace MiningGame
             _tiles[texPos.X, texPos.Y] = tileType;
             // Types missing from TileHealth get 1 health, so one hit of any damage clears them.
             _health[texPos.X, texPos.Y] = GetMaxHealth(tileType);
-            _hasGold[texPos.X, texPos.Y] = hasGold && tileType != 0;
-            UpdateOccupancyPixel(texPos, tileType != 0);
+            _hasGold[texPos.X, texPos.Y] = hasGold && tileType != EMPTY;
+            UpdateOccupancyPixel(texPos, tileType != EMPTY);
             MarkDirty(worldPos);
         }
 
@@ -291,7 +291,7 @@ namespace MiningGame
 
                 byte tileType = _tiles[texPos.X, texPos.Y];
 
-                if (tileType == 0) // Air -> Clear
+                if (tileType == EMPTY) // Air -> Clear
                 {
                     // Air cells are cleared only if they were marked dirty themselves. Air
                     // neighbours picked up by the expansion are left as they are.
@@ -330,10 +330,10 @@ namespace MiningGame
                     Vector2I texPos = WorldToTex(pos);
                     // Every cell in updateCells has already passed IsValidTexPos, so the fallback
                     // type 1 (plain terrain) is a guard only.
-                    byte tileType = IsValidTexPos(texPos) ? _tiles[texPos.X, texPos.Y] : (byte)1;
+                    byte tileType = IsValidTexPos(texPos) ? _tiles[texPos.X, texPos.Y] : STONE;
 
                     // Crystal blocks are rendered as a floating sprite on top.
-                    if (tileType == 8 && _crystalChunkContainer != null)
+                    if (tileType == CRYSTAL_CHUNK && _crystalChunkContainer != null)
                     {
                         // The crystal sprite is drawn over a normal terrain cell, which still
                         // provides the render tile and the collision.
@@ -350,11 +350,11 @@ namespace MiningGame
                     int sourceId;
                     switch (tileType)
                     {
-                        case 3: sourceId = CurrentLayer.CloudSourceId; break;
-                        case 4: sourceId = 0; break; // Lava tiles
-                        case 5: sourceId = CurrentLayer.MushroomCapSourceId; break;
-                        case 6: sourceId = CurrentLayer.MushroomStemSourceId; break;
-                        case 7: sourceId = _currentTerrainSourceId; break; // Gem-containing terrain
+                        case CLOUD: sourceId = CurrentLayer.CloudSourceId; break;
+                        case LUSH_STONE: sourceId = 0; break;
+                        case MUSHROOM_CAP: sourceId = CurrentLayer.MushroomCapSourceId; break;
+                        case MUSHROOM_STEM: sourceId = CurrentLayer.MushroomStemSourceId; break;
+                        case GEM: sourceId = _currentTerrainSourceId; break; // Gem-containing terrain
                         default: sourceId = _currentTerrainSourceId; break;
                     }
 
@@ -362,15 +362,15 @@ namespace MiningGame
                     Vector2I atlasCoords;
                     switch (tileType)
                     {
-                        case 3: atlasCoords = GetAutoTileAtlasCoords(pos, (byte)3); break;
-                        case 5: atlasCoords = GetAutoTileAtlasCoords(pos, (byte)5); break;
-                        case 7: atlasCoords = GetAutoTileAtlasCoords(pos); break; // Special tile
-                        case 6: atlasCoords = GetAutoTileAtlasCoords(pos, (byte)6); break; // Mushroom stem
+                        case CLOUD: atlasCoords = GetAutoTileAtlasCoords(pos, CLOUD); break;
+                        case MUSHROOM_CAP: atlasCoords = GetAutoTileAtlasCoords(pos, MUSHROOM_CAP); break;
+                        case GEM: atlasCoords = GetAutoTileAtlasCoords(pos); break; // Special tile
+                        case MUSHROOM_STEM: atlasCoords = GetAutoTileAtlasCoords(pos, MUSHROOM_STEM); break; // Mushroom stem
                         default: atlasCoords = GetAutoTileAtlasCoords(pos); break;
                     }
 
                     // Route cloud tiles to cloud layer, others to render layer
-                    if (tileType == 3 && _cloudLayer != null)
+                    if (tileType == CLOUD && _cloudLayer != null)
                     {
                         _cloudLayer.SetCell(pos, sourceId, atlasCoords);
                         // Clouds have no physics - don't add to collision
@@ -398,9 +398,9 @@ namespace MiningGame
 
                     // Skip collision for clouds
                     Vector2I texPos = WorldToTex(pos);
-                    byte tileType = IsValidTexPos(texPos) ? _tiles[texPos.X, texPos.Y] : (byte)1;
+                    byte tileType = IsValidTexPos(texPos) ? _tiles[texPos.X, texPos.Y] : STONE;
                     // Cloud cells are left out of the collision batch so they stay passable.
-                    if (tileType != 3) // Not a cloud
+                    if (tileType != CLOUD) // Not a cloud
                     {
                         collisionPositions.Add(pos);
                     }
@@ -420,7 +420,7 @@ namespace MiningGame
                     Vector2I texPos = WorldToTex(pos);
                     // The cell is checked again because the gold flag or tile may have changed
                     // before the flush. If the gold is gone, the ore cell is removed.
-                    if (IsValidTexPos(texPos) && _tiles[texPos.X, texPos.Y] != 0 && _hasGold[texPos.X, texPos.Y])
+                    if (IsValidTexPos(texPos) && _tiles[texPos.X, texPos.Y] != EMPTY && _hasGold[texPos.X, texPos.Y])
                     {
                         // This is a fixed hash, so a cell always shows the same variant. For
                         // example, with 4 variants, (3,5) gives 21 + 65 = 86, and 86 % 4 = 2. C# %
@@ -536,7 +536,7 @@ namespace MiningGame
                     Vector2I texPos = WorldToTex(pos);
 
                     if (!IsValidTexPos(texPos)) continue;
-                    if (_tiles[texPos.X, texPos.Y] == 0) continue;
+                    if (_tiles[texPos.X, texPos.Y] == EMPTY) continue;
 
                     terrainCells.Add(pos);
 
@@ -567,11 +567,11 @@ namespace MiningGame
                 foreach (var pos in terrainCells)
                 {
                     Vector2I texPos = WorldToTex(pos);
-                    byte tileType = IsValidTexPos(texPos) ? _tiles[texPos.X, texPos.Y] : (byte)1;
+                    byte tileType = IsValidTexPos(texPos) ? _tiles[texPos.X, texPos.Y] : STONE;
 
                     // Crystal blocks are rendered via an external container sprite
                     // so they stretch seamlessly beyond grid cells.
-                    if (tileType == 8 && _crystalChunkContainer != null)
+                    if (tileType == CRYSTAL_CHUNK && _crystalChunkContainer != null)
                     {
                         CreateCrystalChunkSprite(pos);
                         // Set a solid terrain block at this grid cell so it blocks the player and bullets.
@@ -585,25 +585,25 @@ namespace MiningGame
                     int sourceId;
                     switch (tileType)
                     {
-                        case 3: sourceId = CurrentLayer.CloudSourceId; break;
-                        case 4: sourceId = 0; break;
-                        case 5: sourceId = CurrentLayer.MushroomCapSourceId; break;
-                        case 6: sourceId = CurrentLayer.MushroomStemSourceId; break;
-                        case 7: sourceId = _currentTerrainSourceId; break;
+                        case CLOUD: sourceId = CurrentLayer.CloudSourceId; break;
+                        case LUSH_STONE: sourceId = 0; break;
+                        case MUSHROOM_CAP: sourceId = CurrentLayer.MushroomCapSourceId; break;
+                        case MUSHROOM_STEM: sourceId = CurrentLayer.MushroomStemSourceId; break;
+                        case GEM: sourceId = _currentTerrainSourceId; break;
                         default: sourceId = _currentTerrainSourceId; break;
                     }
 
                     Vector2I atlasCoords;
                     switch (tileType)
                     {
-                        case 3: atlasCoords = GetAutoTileAtlasCoords(pos, (byte)3); break;
-                        case 5: atlasCoords = GetAutoTileAtlasCoords(pos, (byte)5); break;
-                        case 7: atlasCoords = GetAutoTileAtlasCoords(pos); break;
-                        case 6: atlasCoords = GetAutoTileAtlasCoords(pos, (byte)6); break;
+                        case CLOUD: atlasCoords = GetAutoTileAtlasCoords(pos, CLOUD); break;
+                        case MUSHROOM_CAP: atlasCoords = GetAutoTileAtlasCoords(pos, MUSHROOM_CAP); break;
+                        case GEM: atlasCoords = GetAutoTileAtlasCoords(pos); break;
+                        case MUSHROOM_STEM: atlasCoords = GetAutoTileAtlasCoords(pos, MUSHROOM_STEM); break;
                         default: atlasCoords = GetAutoTileAtlasCoords(pos); break;
                     }
 
-                    if (tileType == 3 && _cloudLayer != null)
+                    if (tileType == CLOUD && _cloudLayer != null)
                     {
                         _cloudLayer.SetCell(pos, sourceId, atlasCoords);
                     }
@@ -626,8 +626,8 @@ namespace MiningGame
                     terrainPositions.Add(pos);
 
                     Vector2I texPos = WorldToTex(pos);
-                    byte tileType = IsValidTexPos(texPos) ? _tiles[texPos.X, texPos.Y] : (byte)1;
-                    if (tileType != 3) // Not a cloud
+                    byte tileType = IsValidTexPos(texPos) ? _tiles[texPos.X, texPos.Y] : STONE;
+                    if (tileType != CLOUD) // Not a cloud
                     {
                         collisionPositions.Add(pos);
                     }

@@ -309,10 +309,10 @@ namespace MiningGame
             if (tx < 0 || tx >= WorldWidth || ty < 0 || ty >= WorldHeight)
                 return false;
 
-            // Tile types 0 and 3 both count as empty for shape selection. Every other type joins
+            // Empty and cloud tiles both count as empty for shape selection. Every other type joins
             // the same blob.
             byte type = _tiles[tx, ty];
-            return type != 0 && type != 3;
+            return type != EMPTY && type != CLOUD;
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace MiningGame
             // Off-map cells match only type 0. Type-0 tiles blend into the border, while every
             // other type shows an edge there.
             if (tx < 0 || tx >= WorldWidth || ty < 0 || ty >= WorldHeight)
-                return tileType == 0;
+                return tileType == EMPTY;
 
             return _tiles[tx, ty] == tileType;
         }

@@ -187,14 +187,14 @@ public partial class TerrainManager : Node2D
     /// </summary>
     private static readonly Dictionary<byte, int> TileHealth = new()
     {
-        { 1, 3 },
-        { 2, 5 },
-        { 3, 2 },
-        { 4, 3 },
-        { 5, 3 },
-        { 6, 3 },
-        { 7, 4 },
-        { 8, 4 },
+        { STONE, 3 },
+        { GOLD_ORE, 5 },
+        { CLOUD, 2 },
+        { LUSH_STONE, 3 },
+        { MUSHROOM_CAP, 3 },
+        { MUSHROOM_STEM, 3 },
+        { GEM, 4 },
+        { CRYSTAL_CHUNK, 4 },
     };
 
     private static readonly Vector2I CollisionPinnedCoords = new(9, 2);

@@ -72,7 +72,7 @@ public partial class TerrainManager
 			for (int y = 1; y < WorldHeight - 1; y++)
 			{
 				// Check if this is a valid anchor point (solid below, air here)
-				if (_tiles[x, y + 1] == EMPTY || _tiles[x, y + 1] == 3)
+				if (_tiles[x, y + 1] == EMPTY || _tiles[x, y + 1] == CLOUD)
 					continue;
 
 				if (_tiles[x, y] != EMPTY)
@@ -130,7 +130,7 @@ public partial class TerrainManager
 						hasSpace = false;
 						break;
 					}
-					if (_tiles[checkX, y + 1] == EMPTY || _tiles[checkX, y + 1] == 3)
+					if (_tiles[checkX, y + 1] == EMPTY || _tiles[checkX, y + 1] == CLOUD)
 					{
 						hasSpace = false;
 						break;
@@ -838,7 +838,7 @@ public partial class TerrainManager
 	public bool IsSolidForAutoTile(int worldX, int worldY)
 	{
 		byte tile = GetTile(worldX, worldY);
-		return tile != EMPTY && tile != 3;
+		return tile != EMPTY && tile != CLOUD;
 	}
 
 	public bool IsTileType(int worldX, int worldY, byte tileType)
@@ -876,7 +876,7 @@ public partial class TerrainManager
 					continue;
 
 				// Tile value 2 counts as ore even without a gold flag.
-				if (_hasGold[texX, texY] || _hasSecondaryGold[texX, texY] || _tiles[texX, texY] == 2)
+				if (_hasGold[texX, texY] || _hasSecondaryGold[texX, texY] || _tiles[texX, texY] == GOLD_ORE)
 					result.Add(new Vector2I(centerX + dx, centerY + dy));
 			}
 		}
@@ -912,7 +912,7 @@ public partial class TerrainManager
 		if (!IsValidTexPos(texPos))
 			return false;
 
-		return _tiles[texPos.X, texPos.Y] == 8;
+		return _tiles[texPos.X, texPos.Y] == CRYSTAL_CHUNK;
 	}
 
 	public Godot.Collections.Array<Vector2I> GetCrystalChunkPositions()
@@ -923,7 +923,7 @@ public partial class TerrainManager
 			Vector2I texPos = WorldToTex(chunkPos);
 			// Positions whose tile is no longer value 8 are skipped, so dug chunks drop out of the
 			// result.
-			if (IsValidTexPos(texPos) && _tiles[texPos.X, texPos.Y] == 8)
+			if (IsValidTexPos(texPos) && _tiles[texPos.X, texPos.Y] == CRYSTAL_CHUNK)
 				result.Add(chunkPos);
 		}
 
@@ -1013,7 +1013,7 @@ public partial class TerrainManager
 				Vector2I pos = new Vector2I(x, y);
 				// The false argument is passed for every tile, and the dirty tiles are flushed
 				// once after the loop.
-				SetTile(pos, 1, false);
+				SetTile(pos, STONE, false);
 				bedrockTiles.Add(pos);
 			}
 		}

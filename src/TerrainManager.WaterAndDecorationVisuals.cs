@@ -390,7 +390,7 @@ namespace MiningGame
                         // edge.
                         return false;
                     }
-                    if (_tiles![texPos.X, texPos.Y] != 0)
+                    if (_tiles[texPos.X, texPos.Y] != EMPTY)
                     {
                         return false;
                     }

@@ -235,13 +235,13 @@ public partial class TerrainManager : Node2D
                 // passes never find solid blocks there.
                 if (worldY < surfaceY)
                 {
-                    _tiles[x, y] = 0;
+                    _tiles[x, y] = EMPTY;
                     _health[x, y] = 0;
                     _hasGold[x, y] = false;
                 }
                 else if (worldX < MapLeft || worldX >= MapRight || worldY >= MapHeight)
                 {
-                    _tiles[x, y] = 0;
+                    _tiles[x, y] = EMPTY;
                     _health[x, y] = 0;
                     _hasGold[x, y] = false;
                 }
@@ -302,12 +302,12 @@ public partial class TerrainManager : Node2D
                     // floating-islands pass, where values above the threshold become blocks.
                     if (value < threshold)
                     {
-                        _tiles[x, y] = 1;
-                        _health[x, y] = GetMaxHealth(1);
+                        _tiles[x, y] = STONE;
+                        _health[x, y] = GetMaxHealth(STONE);
                     }
                     else
                     {
-                        _tiles[x, y] = 0;
+                        _tiles[x, y] = EMPTY;
                         _health[x, y] = 0;
                     }
                     _hasGold[x, y] = false;
@@ -343,7 +343,7 @@ public partial class TerrainManager : Node2D
         {
             for (int y = 0; y < WorldHeight; y++)
             {
-                _tiles[x, y] = 0;
+                _tiles[x, y] = EMPTY;
                 _health[x, y] = 0;
                 _hasGold[x, y] = false;
             }
@@ -367,7 +367,7 @@ public partial class TerrainManager : Node2D
         edgeNoise.Frequency = 0.08f;
         float edgeStrength = 3.0f;
 
-        int cloudStartHealth = GetMaxHealth(3);
+        int cloudStartHealth = GetMaxHealth(CLOUD);
         for (int x = 0; x < WorldWidth; x++)
         {
             PumpOsEvents();
@@ -392,7 +392,7 @@ public partial class TerrainManager : Node2D
 
                 if (noiseVal > threshold)
                 {
-                    _tiles[x, y] = 3; 
+                    _tiles[x, y] = CLOUD; 
                     _health[x, y] = cloudStartHealth;
                     cloudBlocks++;
                 }
@@ -414,7 +414,7 @@ public partial class TerrainManager : Node2D
 
         int islandCount = 1200;
         int gap = 50;
-        int maxHealth = GetMaxHealth(1);
+        int maxHealth = GetMaxHealth(STONE);
 
         for (int i = 0; i < islandCount; i++)
         {
@@ -478,7 +478,7 @@ public partial class TerrainManager : Node2D
                         {
                             // Islands write over cloud tiles (3) wherever they overlap, because
                             // the tile is set without checking what is already there.
-                            _tiles[px, py] = 1;
+                            _tiles[px, py] = STONE;
                             _health[px, py] = maxHealth;
                             islandBlocks++;
                         }
@@ -519,7 +519,7 @@ public partial class TerrainManager : Node2D
         bridgeNoise.Frequency = 0.1f;
 
         int bridgeBlocks = 0;
-        int maxHealth = GetMaxHealth(1);
+        int maxHealth = GetMaxHealth(STONE);
         
         // Scan for adjacent islands and create bridges
         for (int x = 1; x < WorldWidth - 1; x++)
@@ -530,13 +530,13 @@ public partial class TerrainManager : Node2D
                 // Only the horizontal and vertical neighbours with tile 1 are checked. Bridge
                 // blocks placed earlier in this scan also count, so a bridge can spread rightward
                 // and downward within a single pass.
-                if (_tiles[x, y] == 0) // Empty space
+                if (_tiles[x, y] == EMPTY) // Empty space
                 {
                     // Check if this could be a bridge location
-                    bool hasLeft = _tiles[x - 1, y] == 1;
-                    bool hasRight = _tiles[x + 1, y] == 1;
-                    bool hasUp = _tiles[x, y - 1] == 1;
-                    bool hasDown = _tiles[x, y + 1] == 1;
+                    bool hasLeft = _tiles[x - 1, y] == STONE;
+                    bool hasRight = _tiles[x + 1, y] == STONE;
+                    bool hasUp = _tiles[x, y - 1] == STONE;
+                    bool hasDown = _tiles[x, y + 1] == STONE;
 
                     // Bridge should connect islands
                     if (hasLeft || hasRight || hasUp || hasDown)
@@ -549,7 +549,7 @@ public partial class TerrainManager : Node2D
                         // Higher bridge value = more likely to place bridge block
                         if (bridgeValue > 0.6f)
                         {
-                            _tiles[x, y] = 1; // Solid bridge block
+                            _tiles[x, y] = STONE; // Solid bridge block
                             _health[x, y] = maxHealth;
                             bridgeBlocks++;
                         }
@@ -586,9 +586,9 @@ public partial class TerrainManager : Node2D
                 if (IsValidTexPos(pos))
                 {
                     // Clear everything except cloud platform blocks
-                    if (_tiles[pos.X, pos.Y] != 0 && _tiles[pos.X, pos.Y] != 3)
+                    if (_tiles[pos.X, pos.Y] != EMPTY && _tiles[pos.X, pos.Y] != CLOUD)
                     {
-                        _tiles[pos.X, pos.Y] = 0;
+                        _tiles[pos.X, pos.Y] = EMPTY;
                         _health[pos.X, pos.Y] = 0;
                         _hasGold[pos.X, pos.Y] = false;
                         clearedCount++;
@@ -727,7 +727,7 @@ public partial class TerrainManager : Node2D
             {
                 // Only tile types 1 and 4 can hold ore, so clouds and empty cells are never
                 // marked.
-                if (_tiles[x, y] == 1 || _tiles[x, y] == 4)
+                if (_tiles[x, y] == STONE || _tiles[x, y] == LUSH_STONE)
                 {
                     int absX = x - WorldOffsetX;
                     int absY = y;
@@ -744,7 +744,7 @@ public partial class TerrainManager : Node2D
                     {
                         _hasGold[x, y] = true;
                         // Ore tiles get type-2 health while the tile type stays unchanged.
-                        _health[x, y] = GetMaxHealth(2); // Gold ore tile
+                        _health[x, y] = GetMaxHealth(GOLD_ORE); // Gold ore tile
                         oreTilesGenerated++;
 
                         // Secondary gold (only when chance > 0)
@@ -863,7 +863,7 @@ public partial class TerrainManager : Node2D
                 int textureX = rng.Next(edgeExclusion, WorldWidth - edgeExclusion);
                 int textureY = rng.Next(edgeExclusion, WorldHeight - edgeExclusion);
 
-                if (_tiles[textureX, textureY] == 1 || _tiles[textureX, textureY] == 4)
+                if (_tiles[textureX, textureY] == STONE || _tiles[textureX, textureY] == LUSH_STONE)
                 {
                     if (!_hasGold[textureX, textureY])
                     {
@@ -925,7 +925,7 @@ public partial class TerrainManager : Node2D
                     PumpOsEvents();
                     for (int textureY = edgeExclusion; textureY < WorldHeight - edgeExclusion; textureY++)
                     {
-                        if (_tiles[textureX, textureY] == 1 || _tiles[textureX, textureY] == 4)
+                        if (_tiles[textureX, textureY] == STONE || _tiles[textureX, textureY] == LUSH_STONE)
                         {
                             if (!_hasGold[textureX, textureY])
                             {
@@ -993,8 +993,8 @@ public partial class TerrainManager : Node2D
             {
                 // The chunk replaces the host block with tile 8 and resets its health to match.
                 _hasGem[finalTexPos.X, finalTexPos.Y] = true;
-                _tiles[finalTexPos.X, finalTexPos.Y] = 8;
-                _health[finalTexPos.X, finalTexPos.Y] = GetMaxHealth(8);
+                _tiles[finalTexPos.X, finalTexPos.Y] = CRYSTAL_CHUNK;
+                _health[finalTexPos.X, finalTexPos.Y] = GetMaxHealth(CRYSTAL_CHUNK);
                 _crystalChunkPositions.Add(chosenPos);
                 
                 string layerName = CurrentLayerIndex switch

@@ -36,8 +36,6 @@ public partial class TerrainManager : Node2D
     public const byte MUSHROOM_STEM = 6;
     public const byte GEM = 7;              // white gem ore - intermediate ore requiring gun to mine
     public const byte CRYSTAL_CHUNK = 8;   // rare crystal chunk - not visible/mineable until collapse animation
-    /// <summary>Type 3 as the placement checks name it: nothing rests on it or hangs from it.</summary>
-    private enum TileType : byte { Bedrock = 3 }
 
     private byte[,] _tiles;
     private int[,] _health;

@@ -167,7 +167,7 @@ public partial class TerrainTestController : Node
                     break;
             }
         }
-        else if (tileType == 1) // Stone
+        else if (tileType == TerrainManager.STONE) // Stone
         {
             atlasCoords = new Vector2I(7, 0);
             value = 1;
