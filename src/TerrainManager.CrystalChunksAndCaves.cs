@@ -971,27 +971,26 @@ public partial class TerrainManager : Node2D
 				if (runEnd - runStart + 1 >= 4) // min 4 air columns
 				{
 					// Find the deepest floor in range
-					int minSurface = 0;
-					// Despite the name, this is the largest Y in the run, which means the deepest
-					// floor. Starting from 0 is enough because every column in an active run has a
-					// floor of 1 or more.
+					int deepestFloor = 0;
+					// The deepest floor is the largest Y in the run. Starting from 0 is enough
+					// because every column in an active run has a floor of 1 or more.
 					for (int c = runStart; c <= runEnd; c++)
 					{
-						if (colSurfaceY[c] > minSurface)
-							minSurface = colSurfaceY[c];
+						if (colSurfaceY[c] > deepestFloor)
+							deepestFloor = colSurfaceY[c];
 					}
 
 					// Compute noise-based target depth: 3 to 6 tiles above surface
 					int centerX = (runStart + runEnd) / 2;
 					int centerMapX = centerX - WorldOffsetX;
-					float sizeVal = (sizeNoise.GetNoise2D(centerMapX, minSurface) + 1f) / 2f;
+					float sizeVal = (sizeNoise.GetNoise2D(centerMapX, deepestFloor) + 1f) / 2f;
 					// sizeVal lies in [0,1], so the result is 3 to 7. The value 7 appears only
 					// when sizeVal is exactly 1, and the clamp caps it at 6. For example, sizeVal
 					// 0.5 gives a depth of 5.
 					int depthToActivate = 3 + (int)(sizeVal * 4f); // 3 to 6 tiles
 					depthToActivate = Math.Clamp(depthToActivate, 3, 6);
 
-					int lavaLimitY = minSurface - depthToActivate;
+					int lavaLimitY = deepestFloor - depthToActivate;
 
 					totalPools++;
 

@@ -52,9 +52,7 @@ public partial class TerrainManager : Node2D
             int centerY = rng.Next(radius + 50, WorldHeight - radius - 50);
             
             // Check if anchored in stone
-            int stoneCount = 0;
-            // Despite its name, stoneCount counts empty tiles inside the cap area; the ratio check
-            // below relies on that.
+            int capEmptyCount = 0;
             int capTotalCount = 0;
             int stemStoneCount = 0;
             int stemTotalCount = 0;
@@ -83,7 +81,7 @@ public partial class TerrainManager : Node2D
                     if (isCapArea)
                     {
                         capTotalCount++;
-                        if (_tiles[tx, ty] == EMPTY) stoneCount++; // Count empty areas
+                        if (_tiles[tx, ty] == EMPTY) capEmptyCount++; // Count empty areas
                     }
                     
                     // Stem check
@@ -101,7 +99,7 @@ public partial class TerrainManager : Node2D
             if (capTotalCount == 0) continue;
             // At least 70% of the cap area must be empty, so the cap sticks out into open cave
             // rather than being buried.
-            if ((float)stoneCount / capTotalCount < 0.7f) continue;
+            if ((float)capEmptyCount / capTotalCount < 0.7f) continue;
             
             if (stemTotalCount == 0) continue;
             // At least 60% of the lower stem band must be stone, which keeps the platform anchored

@@ -30,7 +30,7 @@ namespace MiningGame
             // Decoration radius is measured in whole tiles. For example, a 200-pixel radius with
             // 16-pixel tiles gives 12 tiles, so the cull below works on tile distance, not pixel
             // distance.
-            var posInt = (int)(_decorationRenderRadius / TileSize);
+            var renderRadius = (int)(_decorationRenderRadius / TileSize);
             int grassCount = 0;
             int hangingCount = 0;
             int ground2x2Count = 0;
@@ -42,10 +42,10 @@ namespace MiningGame
             {
                 for (int y = startY; y < startY + ChunkSize; y++)
                 {
-                    var texPos = new Vector2I(x, y);
+                    var worldPos = new Vector2I(x, y);
                     // A tile that already has a sprite is skipped, so calling this again for a
                     // chunk does not stack sprites.
-                    if (_decorationSprites.ContainsKey(texPos)) continue;
+                    if (_decorationSprites.ContainsKey(worldPos)) continue;
                     if (playerPos.HasValue)
                     {
                         var playerBlockX = (int)(playerPos.Value.X / TileSize);
@@ -55,13 +55,13 @@ namespace MiningGame
                         var distSq = distX * distX + distY * distY;
                         // Squared distances are compared so no square root is needed. Without a
                         // player, no cull happens and every tile in the chunk is considered.
-                        if (distSq > posInt * posInt) continue;
+                        if (distSq > renderRadius * renderRadius) continue;
                     }
                     // A multi-tile decoration is built once from its anchor tile, even when the
                     // loop reaches one of its other tiles first. The local set stops the same
                     // anchor being built twice within this chunk pass. The continue keeps grass or
                     // hanging sprites off tiles that belong to a multi-tile decoration.
-                    if (_groundDeco2x2Tiles.TryGetValue(texPos, out var anchorPos))
+                    if (_groundDeco2x2Tiles.TryGetValue(worldPos, out var anchorPos))
                     {
                         if (!processedGround2x2.Contains(anchorPos))
                         {
@@ -74,7 +74,7 @@ namespace MiningGame
                         }
                         continue;
                     }
-                    if (_crystalDecoTiles.TryGetValue(texPos, out var crystalAnchor))
+                    if (_crystalDecoTiles.TryGetValue(worldPos, out var crystalAnchor))
                     {
                         if (!processedCrystalDecos.Contains(crystalAnchor))
                         {
@@ -86,7 +86,7 @@ namespace MiningGame
                         }
                         continue;
                     }
-                    if (_crystalGrassTiles.TryGetValue(texPos, out var crystalGrassAnchor))
+                    if (_crystalGrassTiles.TryGetValue(worldPos, out var crystalGrassAnchor))
                     {
                         if (!processedCrystalGrass.Contains(crystalGrassAnchor))
                         {
@@ -98,7 +98,7 @@ namespace MiningGame
                         }
                         continue;
                     }
-                    if (_mushroomDecoTiles.TryGetValue(texPos, out var mushroomAnchor))
+                    if (_mushroomDecoTiles.TryGetValue(worldPos, out var mushroomAnchor))
                     {
                         if (!processedMushrooms.Contains(mushroomAnchor))
                         {
@@ -110,17 +110,17 @@ namespace MiningGame
                         }
                         continue;
                     }
-                    if (!_decorationToBlock.TryGetValue(texPos, out var anchorBlock)) continue;
+                    if (!_decorationToBlock.TryGetValue(worldPos, out var anchorBlock)) continue;
                     // An anchor above the tile means the decoration hangs from a ceiling. An
                     // anchor on the same row or below is treated as grass standing on a floor.
-                    if (anchorBlock.Y < texPos.Y)
+                    if (anchorBlock.Y < worldPos.Y)
                     {
-                        CreateHangingSprite(texPos, anchorBlock);
+                        CreateHangingSprite(worldPos, anchorBlock);
                         hangingCount++;
                     }
                     else
                     {
-                        CreateGrassSprite(texPos);
+                        CreateGrassSprite(worldPos);
                         grassCount++;
                     }
                 }
@@ -235,19 +235,19 @@ namespace MiningGame
             // About 8% of tiles, where the hash falls below 0.08, use the seventh frame (index 6)
             // as a rare variant. This only happens when the sheet has more than 6 frames. Other
             // tiles pick from frames 0 through 5.
-            var cavernNoise = Hash(worldPos.X * 0.31f, worldPos.Y * 0.47f + NoiseSeed);
-            const float cavernThreshold = 0.08f;
-            if (cavernNoise < cavernThreshold && _grassTileVariants > 6)
+            var rareRoll = Hash(worldPos.X * 0.31f, worldPos.Y * 0.47f + NoiseSeed);
+            const float rareVariantChance = 0.08f;
+            if (rareRoll < rareVariantChance && _grassTileVariants > 6)
             {
                 variant = 6;
             }
             else
             {
                 var variety = Math.Min(6, _grassTileVariants);
-                var threshold = Hash(worldPos.X * 0.17f + NoiseSeed, worldPos.Y * 0.23f);
+                var variantRoll = Hash(worldPos.X * 0.17f + NoiseSeed, worldPos.Y * 0.23f);
                 // Hash returns values in [0,1), so the variant stays below variety. For example,
                 // 0.73 * 6 gives frame 4.
-                variant = (int)(threshold * variety);
+                variant = (int)(variantRoll * variety);
             }
             var sprite = GetSpriteFromPool(_grassSpritePool);
             sprite.Texture = _grassTexture;
@@ -566,22 +566,22 @@ namespace MiningGame
             {
                 for (int cy = startY; cy < startY + ChunkSize; cy++)
                 {
-                    var texPos = new Vector2I(cx, cy);
-                    _renderLayer.SetCell(texPos, -1, default, 0);
-                    _cloudLayer?.SetCell(texPos, -1, default, 0);
+                    var worldPos = new Vector2I(cx, cy);
+                    _renderLayer.SetCell(worldPos, -1, default, 0);
+                    _cloudLayer?.SetCell(worldPos, -1, default, 0);
                     // The sprite goes back to the pool before its key is removed, so it can be
                     // reused by later chunks.
-                    if (_decorationSprites.TryGetValue(texPos, out var decoSprite))
+                    if (_decorationSprites.TryGetValue(worldPos, out var decoSprite))
                     {
                         ReturnSpriteToPool(decoSprite, DeterminePoolForSprite(decoSprite));
-                        _decorationSprites.Remove(texPos);
+                        _decorationSprites.Remove(worldPos);
                     }
-                    _decorationLayer?.SetCell(texPos, -1, default, 0);
-                    _oreLayer?.SetCell(texPos, -1, default, 0);
-                    RemoveCrystalChunkSprite(texPos);
-                    _collisionLayer?.SetCell(texPos, -1, default, 0);
-                    _backgroundLayer?.SetCell(texPos, -1, default, 0);
-                    _solidBackgroundLayer?.SetCell(texPos, -1, default, 0);
+                    _decorationLayer?.SetCell(worldPos, -1, default, 0);
+                    _oreLayer?.SetCell(worldPos, -1, default, 0);
+                    RemoveCrystalChunkSprite(worldPos);
+                    _collisionLayer?.SetCell(worldPos, -1, default, 0);
+                    _backgroundLayer?.SetCell(worldPos, -1, default, 0);
+                    _solidBackgroundLayer?.SetCell(worldPos, -1, default, 0);
                 }
             }
             _loadedChunks.Remove(chunkPos);

@@ -739,7 +739,7 @@ namespace MiningGame
                 wallX = Math.Clamp(wallX, leftEdge + lavaWidth * 0.5f, rightEdge - lavaWidth * 0.5f);
 
                 // Align to the tile grid, then shift left by half the stream width.
-                float refined = Mathf.Round(wallX / TileSize) * TileSize - (lavaWidth * 0.5f);
+                float lavaLeft = Mathf.Round(wallX / TileSize) * TileSize - (lavaWidth * 0.5f);
                 var lavaSize = new Vector2(lavaWidth, endY - startY);
                 float streamSeed = NoiseSeed + i * 37f;
 
@@ -769,7 +769,7 @@ namespace MiningGame
                     glowSprite.Texture = _lavaWaterfallWhiteTexture;
                     glowSprite.TextureFilter = CanvasItem.TextureFilterEnum.Nearest;
                     glowSprite.Centered = false;
-                    glowSprite.Position = new Vector2(refined - glowRadius, startY);
+                    glowSprite.Position = new Vector2(lavaLeft - glowRadius, startY);
                     glowSprite.Scale = glowSize;
                     glowSprite.ZIndex = -1;
                     glowSprite.Material = glowMaterial;
@@ -784,7 +784,7 @@ namespace MiningGame
                 lavaMaterial.SetShaderParameter("visual_size_px", lavaVisualSize);
                 lavaMaterial.SetShaderParameter("lava_size_px", lavaSize);
                 // This 12px inset matches the +24 visual width and the -12 position offset, so the
-                // lava body lands exactly at refined.
+                // lava body lands exactly at lavaLeft.
                 lavaMaterial.SetShaderParameter("lava_left_px", 12f);
                 lavaMaterial.SetShaderParameter("seed", streamSeed);
                 lavaMaterial.SetShaderParameter("edge_wobble_px", 7f);
@@ -800,7 +800,7 @@ namespace MiningGame
                 segment.Centered = false;
                 // The sprites use a 1×1 white texture scaled to the target size, so Scale is the
                 // size in pixels.
-                segment.Position = new Vector2(refined - 12f, startY);
+                segment.Position = new Vector2(lavaLeft - 12f, startY);
                 segment.Scale = lavaVisualSize;
                 segment.ZIndex = 0;
                 segment.Material = lavaMaterial;
@@ -816,10 +816,8 @@ namespace MiningGame
                     bubbleMaterial.SetShaderParameter("rect_size", lavaSize);
                     bubbleMaterial.SetShaderParameter("pixel_size", 1.0f);
                     bubbleMaterial.SetShaderParameter("bubble_size_px", 4.0f);
-                    // Negative rise speed moves the bubbles upward.
                     bubbleMaterial.SetShaderParameter("cell_size_px", 18.0f);
-                    // The bubble layer covers just the lava footprint, with no wobble margin, so
-                    // it is placed at refined.
+                    // Negative rise speed moves the bubbles upward.
                     bubbleMaterial.SetShaderParameter("rise_speed_px", -58.925f);
                     bubbleMaterial.SetShaderParameter("drift_amount_px", 4.636f);
                     bubbleMaterial.SetShaderParameter("density", 0.55f);
@@ -830,16 +828,18 @@ namespace MiningGame
                     bubbleMaterial.SetShaderParameter("bubble_color", new Color(1f, 0.84773356f, 0.6279009f, 0.6392157f));
                     bubbleMaterial.SetShaderParameter("highlight_color", Colors.White);
 
-                    var fogSprite = new Sprite2D();
-                    fogSprite.Name = $"MoltenLavaBubbles_{i}";
-                    fogSprite.Texture = _lavaWaterfallWhiteTexture;
-                    fogSprite.TextureFilter = CanvasItem.TextureFilterEnum.Nearest;
-                    fogSprite.Centered = false;
-                    fogSprite.Position = new Vector2(refined, startY);
-                    fogSprite.Scale = lavaSize;
-                    fogSprite.ZIndex = 1;
-                    fogSprite.Material = bubbleMaterial;
-                    _lavaWaterfallContainer.AddChild(fogSprite);
+                    // The bubble layer covers just the lava footprint, with no wobble margin, so
+                    // it is placed at lavaLeft.
+                    var bubbleSprite = new Sprite2D();
+                    bubbleSprite.Name = $"MoltenLavaBubbles_{i}";
+                    bubbleSprite.Texture = _lavaWaterfallWhiteTexture;
+                    bubbleSprite.TextureFilter = CanvasItem.TextureFilterEnum.Nearest;
+                    bubbleSprite.Centered = false;
+                    bubbleSprite.Position = new Vector2(lavaLeft, startY);
+                    bubbleSprite.Scale = lavaSize;
+                    bubbleSprite.ZIndex = 1;
+                    bubbleSprite.Material = bubbleMaterial;
+                    _lavaWaterfallContainer.AddChild(bubbleSprite);
                 }
             }
 

@@ -22,8 +22,8 @@ namespace MiningGame
             var airBubbleScene = GD.Load<PackedScene>("res://Scenes/air_bubble.tscn");
 
             // Surface row in tiles. It is only turned into pixels on the next line.
-            float surfacePxY = layer.SurfaceBaseY + layer.WaterSurfaceOffsetTiles;
-            float pxY = surfacePxY * TileSize;
+            float surfaceTileY = layer.SurfaceBaseY + layer.WaterSurfaceOffsetTiles;
+            float pxY = surfaceTileY * TileSize;
             float waveMargin = 20f;
             float pixelWidth = WorldWidth * TileSize;
             float pixelHeight = WorldHeight * TileSize;
@@ -219,7 +219,7 @@ namespace MiningGame
             }
 
             GD.Print($"[TerrainManager] Water overlay created for {layer.Name}");
-            GD.Print($"  surface tile Y={surfacePxY}, sprite top={spritePixelY}px, size={pixelWidth}x{spriteHeight}");
+            GD.Print($"  surface tile Y={surfaceTileY}, sprite top={spritePixelY}px, size={pixelWidth}x{spriteHeight}");
 
             // Ambience is set up only when the method gets this far. The early returns for a
             // missing scene or missing nodes skip it.
@@ -788,17 +788,17 @@ namespace MiningGame
             // Compensate halo color so its on-screen appearance
             // matches the target glow color regardless of CanvasModulate.
             // Without compensation, dark layers make the halo appear way too dark.
-            Color halocol = CurrentLayer.GlowIgnoresCanvasModulate ? CompensateForCanvasModulate(color) : color;
+            Color haloColor = CurrentLayer.GlowIgnoresCanvasModulate ? CompensateForCanvasModulate(color) : color;
             // The alpha carries the intensity. With additive blending, this scales how much light
             // is added.
-            glow.Modulate = new Color(halocol.R, halocol.G, halocol.B, intensity);
+            glow.Modulate = new Color(haloColor.R, haloColor.G, haloColor.B, intensity);
 
             // Scale the halo proportionally to the parent sprite so it covers the art
             float target = Mathf.Max(spriteW, spriteH) * scaleMul;
-            float gCount = _decoGlowTexture.GetWidth();
+            float glowTextureSize = _decoGlowTexture.GetWidth();
             // For example, a 32x48 sprite with scaleMul 1.5 targets 72 px, so the scale is 72 / 64
             // = 1.125.
-            glow.Scale = new Vector2(target / gCount, target / gCount);
+            glow.Scale = new Vector2(target / glowTextureSize, target / glowTextureSize);
         }
 
         /// <summary>

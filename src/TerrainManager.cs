@@ -877,14 +877,14 @@ public partial class TerrainManager : Node2D
         var toRemove = new List<Vector2I>();
         foreach (var kvp in _decorationSprites)
         {
-            Vector2I stptPos = kvp.Key;
-            int dx = stptPos.X - playerTileX;
-            int dy = stptPos.Y - playerTileY;
+            Vector2I worldPos = kvp.Key;
+            int dx = worldPos.X - playerTileX;
+            int dy = worldPos.Y - playerTileY;
             if ((dx * dx + dy * dy) > (cullRadius * cullRadius))
             {
                 // Return pooled sprite before culling to prevent pool depletion
                 ReturnSpriteToPool(kvp.Value, DeterminePoolForSprite(kvp.Value));
-                toRemove.Add(stptPos);
+                toRemove.Add(worldPos);
             }
         }
         // Removal happens after the loop because a Dictionary cannot be changed while it is being
@@ -910,9 +910,9 @@ public partial class TerrainManager : Node2D
         {
             for (int y = minY; y <= maxY; y++)
             {
-                Vector2I stptPos = new Vector2I(x, y);
+                Vector2I worldPos = new Vector2I(x, y);
                 // Quick skip if already exists
-                if (_decorationSprites.ContainsKey(stptPos)) { continue; }
+                if (_decorationSprites.ContainsKey(worldPos)) { continue; }
 
                 int dx = x - playerTileX;
                 int dy = y - playerTileY;
@@ -920,22 +920,22 @@ public partial class TerrainManager : Node2D
                 if (dx * dx + dy * dy > renderRadius * renderRadius) { continue; }
 
                 // Group-based decorations: any member tile creates the group once via its anchor.
-                if (_groundDeco2x2Tiles.TryGetValue(stptPos, out Vector2I grounddecoAnchor))
+                if (_groundDeco2x2Tiles.TryGetValue(worldPos, out Vector2I groundDecoAnchor))
                 {
                     // A group whose anchor has no variant entry is skipped, but its tiles still
                     // return before the single-tile check.
-                    if (!created2x2Anchors.Contains(grounddecoAnchor))
+                    if (!created2x2Anchors.Contains(groundDecoAnchor))
                     {
-                        if (_groundDeco2x2.TryGetValue(grounddecoAnchor, out int grounddecoIdx))
+                        if (_groundDeco2x2.TryGetValue(groundDecoAnchor, out int groundDecoIdx))
                         {
-                            Create2x2GroundDecoSprites(grounddecoAnchor, grounddecoIdx);
-                            created2x2Anchors.Add(grounddecoAnchor);
+                            Create2x2GroundDecoSprites(groundDecoAnchor, groundDecoIdx);
+                            created2x2Anchors.Add(groundDecoAnchor);
                         }
                     }
                     continue;
                 }
 
-                if (_crystalDecoTiles.TryGetValue(stptPos, out Vector2I crystalAnchor))
+                if (_crystalDecoTiles.TryGetValue(worldPos, out Vector2I crystalAnchor))
                 {
                     if (!createdCrystalAnchors.Contains(crystalAnchor))
                     {
@@ -949,7 +949,7 @@ public partial class TerrainManager : Node2D
                 }
 
                 // Crystal grass groups.
-                if (_crystalGrassTiles.TryGetValue(stptPos, out Vector2I crystalGrassAnchor))
+                if (_crystalGrassTiles.TryGetValue(worldPos, out Vector2I crystalGrassAnchor))
                 {
                     if (!createdCrystalGrassAnchors.Contains(crystalGrassAnchor))
                     {
@@ -962,7 +962,7 @@ public partial class TerrainManager : Node2D
                     continue;
                 }
 
-                if (_mushroomDecoTiles.TryGetValue(stptPos, out Vector2I mushroomAnchor))
+                if (_mushroomDecoTiles.TryGetValue(worldPos, out Vector2I mushroomAnchor))
                 {
                     if (!createdMushroomAnchors.Contains(mushroomAnchor))
                     {
@@ -975,14 +975,14 @@ public partial class TerrainManager : Node2D
                     continue;
                 }
 
-                if (_decorationToBlock.TryGetValue(stptPos, out Vector2I anchorStpt))
+                if (_decorationToBlock.TryGetValue(worldPos, out Vector2I anchorBlock))
                 {
                     // An anchor above the tile means the decoration hangs from a ceiling;
                     // otherwise it is ground grass.
-                    if (anchorStpt.Y < stptPos.Y)
-                        { CreateHangingSprite(stptPos, anchorStpt); }
+                    if (anchorBlock.Y < worldPos.Y)
+                        { CreateHangingSprite(worldPos, anchorBlock); }
                     else
-                        { CreateGrassSprite(stptPos); }
+                        { CreateGrassSprite(worldPos); }
                 }
             }
         }
