@@ -228,7 +228,7 @@ public class LavaSimulator {
         if (sum <= MaxLiquid) return MaxLiquid;
         
         if (sum < (MaxLiquid * 2 + MaxCompression)) {
-            return (float)(MaxLiquid * MaxLiquid + sum * MaxCompression) / (MaxLiquid + MaxCompression);
+            return (MaxLiquid * MaxLiquid + sum * MaxCompression) / (MaxLiquid + MaxCompression);
         }
         
         // Above 2.25, the lower cell holds half the total plus the 0.25 compression.

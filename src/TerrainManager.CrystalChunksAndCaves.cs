@@ -389,7 +389,7 @@ public partial class TerrainManager : Node2D
 		GenerateStructurePositions();
 		Lap("structures", ref sw, ref passTimes);
 
-		GD.Print($"[TerrainManager] Standard pass times: {passTimes.ToString()}");
+		GD.Print($"[TerrainManager] Standard pass times: {passTimes}");
 	}
 
 	/// <summary>
@@ -503,7 +503,7 @@ public partial class TerrainManager : Node2D
 				// Add structural pillars for support (larger cellular features)
 				if (!isSolid && combinedNoise > layer.LowCeilingThreshold + 0.1f)
 				{
-					float pillarNoise = lowCeilingPillar.GetNoise2D((float)mapX, (float)mapY);
+					float pillarNoise = lowCeilingPillar.GetNoise2D(mapX, mapY);
 					float normalizedPillar = (pillarNoise + 1f) / 2f;
 
 					// Multiplying by 3 means a chance of 1/3 or more fills every deep cavern tile.
@@ -558,7 +558,7 @@ public partial class TerrainManager : Node2D
 		GenerateStructurePositions();
 		Lap("structures", ref sw, ref passTimes);
 
-		GD.Print($"[TerrainManager] LowCeiling pass times: {passTimes.ToString()}");
+		GD.Print($"[TerrainManager] LowCeiling pass times: {passTimes}");
 		GD.Print("[TerrainManager] Low ceiling terrain generation complete");
 	}
 

@@ -512,8 +512,7 @@ namespace MiningGame
             sortedNewChunks.Sort((a, b) => a.distSq.CompareTo(b.distSq));
             foreach (var item in sortedNewChunks)
             {
-                Vector2I chunk = item.chunk;
-                _chunksToLoad.Enqueue(chunk);
+                _chunksToLoad.Enqueue(item.chunk);
             }
         }
 

@@ -363,7 +363,7 @@ namespace MiningGame
             {
                 NoiseType = FastNoiseLite.NoiseTypeEnum.Perlin,
                 Seed = (int)NoiseSeed,
-                Frequency = (float)CaveFrequency,
+                Frequency = CaveFrequency,
                 FractalType = FastNoiseLite.FractalTypeEnum.Fbm,
                 FractalOctaves = 4,
                 FractalLacunarity = 2.0f,

@@ -597,7 +597,7 @@ public partial class TerrainManager : Node2D
             }
         }
 
-        GD.Print($"[TerrainManager] Cleared {clearedCount} blocks for elevator shaft (width: {5}, depth: {shaftEndY - shaftStartY})");
+        GD.Print($"[TerrainManager] Cleared {clearedCount} blocks for elevator shaft (width: 5, depth: {shaftEndY - shaftStartY})");
     }
 
     /// <summary>
@@ -669,7 +669,7 @@ public partial class TerrainManager : Node2D
                 int worldY = y;
 
                 // Check surface height at this x
-                float surfaceHeightAtX = _surfaceNoise.GetNoise1D((float)worldX) * SurfaceAmplitude;
+                float surfaceHeightAtX = _surfaceNoise.GetNoise1D(worldX) * SurfaceAmplitude;
                 float surfaceY = SurfaceBaseY + surfaceHeightAtX;
 
                 bool shouldHaveBackgroundTile = false;
@@ -678,7 +678,7 @@ public partial class TerrainManager : Node2D
                 if (worldY >= surfaceY - 300)
                 {
                     // Use noise to determine if background tile should be placed
-                    float noiseValue = (bgNoise.GetNoise2D((float)worldX, (float)worldY) + 1.0f) / 2.0f;
+                    float noiseValue = (bgNoise.GetNoise2D(worldX, worldY) + 1.0f) / 2.0f;
                     
                     // Background tiles fill where the noise is at or below CaveThreshold, so they
                     // reuse the foreground cave-density setting.

@@ -374,7 +374,7 @@ public partial class TerrainManager : Node2D
 
         // Recalculate decoration render radius based on current window + zoom.
         // Covers the entire visible viewport with a comfortable margin.
-        float viewportDiag = (float)Math.Sqrt((double)(winSize.X * winSize.X + winSize.Y * winSize.Y)) / zoom;
+        float viewportDiag = (float)Math.Sqrt(winSize.X * winSize.X + winSize.Y * winSize.Y) / zoom;
         float newRenderRadius = viewportDiag * 0.75f + 256f;
         newRenderRadius = Math.Max(MinDecorationRenderRadius, newRenderRadius);
         // Changes of 50 px or less are ignored so tiny resizes do not trigger a full decoration

@@ -214,7 +214,7 @@ public partial class TerrainTestController : Node
 
         // Setup the item
         // Using Call to invoke the item's setup method by name
-        droppedItem.Call("setup", new Vector2I(atlasCoords.X, atlasCoords.Y), value);
+        droppedItem.Call("setup", atlasCoords, value);
 
         // Add to scene
         GetParent().AddChild(droppedItem);
