@@ -197,17 +197,17 @@ public partial class TerrainManager : Node2D
                 if (belowTile == EMPTY || belowTile == CLOUD)
                     continue; // Must have solid stone below
 
-                // Keys use texture space, which is the world column minus WorldOffsetX; all
+                // Keys use world space, which is the texture column minus WorldOffsetX; all
                 // decoration maps below share this convention.
-                int texX = x - WorldOffsetX;
-                int texY = y;
+                int worldX = x - WorldOffsetX;
+                int worldY = y;
 
                 // Noise-filtered spawn chance
-                if (Hash(texX * 0.73f + NoiseSeed, texY * 0.91f) > grassSpawnChance)
+                if (Hash(worldX * 0.73f + NoiseSeed, worldY * 0.91f) > grassSpawnChance)
                     continue; // Skip if noise filters this point
                 
-                Vector2I decoCoords = new Vector2I(texX, texY);
-                Vector2I blockCoords = new Vector2I(texX, texY + 1); // Block below
+                Vector2I decoCoords = new Vector2I(worldX, worldY);
+                Vector2I blockCoords = new Vector2I(worldX, worldY + 1); // Block below
                 // Track mapping for destruction cascade
                 _decorationToBlock[decoCoords] = blockCoords;
                 grassCount++;
@@ -253,12 +253,12 @@ public partial class TerrainManager : Node2D
                 // Must be empty
                 if (_tiles[x, y] != EMPTY) continue;
                 
-                int texX = x - WorldOffsetX;
-                int texY = y;
-                Vector2I anchorPos = new Vector2I(texX, texY);
+                int worldX = x - WorldOffsetX;
+                int worldY = y;
+                Vector2I anchorPos = new Vector2I(worldX, worldY);
                 
                 // Reuse the regular deco noise for spawn chance (same organic look)
-                if (Hash(texX * 0.73f + NoiseSeed, texY * 0.91f) > grassSpawnChance)
+                if (Hash(worldX * 0.73f + NoiseSeed, worldY * 0.91f) > grassSpawnChance)
                     continue;
                 
                 // Skip if this position is already occupied by other deco types
@@ -268,7 +268,7 @@ public partial class TerrainManager : Node2D
                     continue;
                 
                 // Weighted random selection of crystal grass type
-                float seed1 = Hash(texX * 0.37f + texY * 0.59f + NoiseSeed, texY * texX * 0.011f);
+                float seed1 = Hash(worldX * 0.37f + worldY * 0.59f + NoiseSeed, worldY * worldX * 0.011f);
                 // For example weights 1, 3 and a seed of 0.5 give a selection of 2.0, which falls
                 // within the second type's cumulative range of 1 to 4.
                 float selection = seed1 * totalWeight;
@@ -294,9 +294,7 @@ public partial class TerrainManager : Node2D
                 {
                     int checkX = x + fx;
                     if (checkX >= WorldWidth) { canPlace = false; break; }
-                    // texY equals y here, so this indexes the row under the anchor for each
-                    // footprint column.
-                    byte below = _tiles[checkX, texY + 1];
+                    byte below = _tiles[checkX, y + 1];
                     if (below == EMPTY || below == CLOUD)
                         { canPlace = false; break; }
                 }
@@ -306,7 +304,7 @@ public partial class TerrainManager : Node2D
                 {
                     // The footprint grows upward from the anchor row; rows above the world top are
                     // skipped instead of rejecting the placement.
-                    int checkY = texY - fy;
+                    int checkY = y - fy;
                     for (int fx = 0; fx < fw && canPlace; fx++)
                     {
                         int checkX = x + fx;
@@ -335,7 +333,7 @@ public partial class TerrainManager : Node2D
                     {
                         for (int fx = 0; fx < fw; fx++)
                         {
-                            Vector2I footprintPos = new Vector2I(texX + fx, texY - fy);
+                            Vector2I footprintPos = new Vector2I(worldX + fx, worldY - fy);
                             // Every footprint tile points back to its anchor, so the tile-overlap
                             // checks also see the footprint cells above it.
                             _crystalGrassTiles[footprintPos] = anchorPos;
@@ -421,8 +419,8 @@ public partial class TerrainManager : Node2D
             // tile.
             if (_tiles[x, anchorY] != EMPTY) continue;
 
-            int texX = x - WorldOffsetX;
-            Vector2I anchorPos = new Vector2I(texX, anchorY);
+            int worldX = x - WorldOffsetX;
+            Vector2I anchorPos = new Vector2I(worldX, anchorY);
             if (_decorationToBlock.ContainsKey(anchorPos) || _groundDeco2x2Tiles.ContainsKey(anchorPos) ||
                 _crystalDecoTiles.ContainsKey(anchorPos) || _crystalGrassTiles.ContainsKey(anchorPos) ||
                 _mushroomDecoTiles.ContainsKey(anchorPos))
@@ -430,7 +428,7 @@ public partial class TerrainManager : Node2D
 
             // Roughly 60% of columns try kelp first and the rest try coral first; either way, the
             // other kind is tried if the first does not fit.
-            bool wantKelp = Hash(texX * 0.91f + NoiseSeed * 1.3f, anchorY * 0.43f + 7f) < 0.6f;
+            bool wantKelp = Hash(worldX * 0.91f + NoiseSeed * 1.3f, anchorY * 0.43f + 7f) < 0.6f;
             bool placed = false;
             // Prefer one forest type per column (less crowded caverns); fall back to coral.
             if (wantKelp && hasGrass)
@@ -562,14 +560,14 @@ public partial class TerrainManager : Node2D
                 // Chains never hang from a cloud, as 2x2 decorations never stand on one.
                 if (aboveTile == EMPTY || aboveTile == CLOUD) continue; // No air above or cloud
 
-                int texX = x - WorldOffsetX;
-                int texY = y;
+                int worldX = x - WorldOffsetX;
+                int worldY = y;
 
                 // Deterministic spawn roll
-                if (Hash(texX * 0.53f + NoiseSeed * 2.1f, texY * 0.67f) > hangingSpawnChance) continue;
+                if (Hash(worldX * 0.53f + NoiseSeed * 2.1f, worldY * 0.67f) > hangingSpawnChance) continue;
                 
                 // Calculate chain length with random variation
-                float lenSeed = Hash(texX * 127.1f + NoiseSeed * 311.7f, texY * 269.5f + texX * 183.3f);
+                float lenSeed = Hash(worldX * 127.1f + NoiseSeed * 311.7f, worldY * 269.5f + worldX * 183.3f);
                 int lengthRange = maxLength - minLength + 1;
                 // For example minLength 2, maxLength 5 and lenSeed 0.6 give 2 + (int)(0.6 * 4) = 4
                 // tiles.
@@ -594,16 +592,16 @@ public partial class TerrainManager : Node2D
                 var hangingTypes = CurrentLayer.HangingTypes;
                 if (hangingTypes == null || hangingTypes.Length == 0) continue;
 
-                float typeSeed = Hash(texX * 419.3f + texY * 631.7f + NoiseSeed * 97.1f, texY * texX * 0.017f + 547.9f);
+                float typeSeed = Hash(worldX * 419.3f + worldY * 631.7f + NoiseSeed * 97.1f, worldY * worldX * 0.017f + 547.9f);
                 // Assumes Hash stays below 1; a value of exactly 1 would give an index equal to
                 // Length.
                 int typeIndex = (int)(typeSeed * hangingTypes.Length);
                 
                 // Anchor block is the top tile (the one we're hanging from)
-                Vector2I anchorBlock = new Vector2I(texX, texY - 1);
+                Vector2I anchorBlock = new Vector2I(worldX, worldY - 1);
                 
                 // Place the chain
-                PlaceHangingDecoration(texX, texY, actualLength, anchorBlock, typeIndex);
+                PlaceHangingDecoration(worldX, worldY, actualLength, anchorBlock, typeIndex);
                 chainCount++;
                 
                 // Skip ahead to avoid overlap
@@ -621,8 +619,8 @@ public partial class TerrainManager : Node2D
     {
         for (int i = 0; i < length; i++)
         {
-            int texY = startY + i;
-            Vector2I tilePos = new Vector2I(worldX, texY);
+            int worldY = startY + i;
+            Vector2I tilePos = new Vector2I(worldX, worldY);
             
             // Every chain tile maps to the ceiling block, so removing that block can find the
             // whole chain.
@@ -675,14 +673,14 @@ public partial class TerrainManager : Node2D
                 if (_tiles[x, y] != EMPTY || _tiles[x + 1, y] != EMPTY || _tiles[x, y - 1] != EMPTY || _tiles[x + 1, y - 1] != EMPTY)
                     continue;
                 
-                int texX = x - WorldOffsetX;
-                int texY = y;
+                int worldX = x - WorldOffsetX;
+                int worldY = y;
                 
                 // Check if any of the 4 tiles overlap with existing decos
-                Vector2I pos00 = new Vector2I(texX, texY);
-                Vector2I pos10 = new Vector2I(texX + 1, texY);
-                Vector2I pos01 = new Vector2I(texX, texY - 1);
-                Vector2I pos11 = new Vector2I(texX + 1, texY - 1);
+                Vector2I pos00 = new Vector2I(worldX, worldY);
+                Vector2I pos10 = new Vector2I(worldX + 1, worldY);
+                Vector2I pos01 = new Vector2I(worldX, worldY - 1);
+                Vector2I pos11 = new Vector2I(worldX + 1, worldY - 1);
                 
                 if (_decorationToBlock.ContainsKey(pos00) || _decorationToBlock.ContainsKey(pos10) ||
                     _decorationToBlock.ContainsKey(pos01) || _decorationToBlock.ContainsKey(pos11) ||
@@ -692,11 +690,11 @@ public partial class TerrainManager : Node2D
                 
                 // Valid spot found - now check spawn chance
                 validSpots++;
-                if (Hash(texX * 0.83f + NoiseSeed * 3.7f, texY * 0.97f) > spawnChance)
+                if (Hash(worldX * 0.83f + NoiseSeed * 3.7f, worldY * 0.97f) > spawnChance)
                     continue;
                 
                 // Select random ground deco type
-                float typeSeed = Hash(texX * 0.29f + texY * 0.61f + NoiseSeed, texY * texX * 0.013f);
+                float typeSeed = Hash(worldX * 0.29f + worldY * 0.61f + NoiseSeed, worldY * worldX * 0.013f);
                 // A plain index, not weighted; every 2x2 type is equally likely.
                 int typeIndex = (int)(typeSeed * groundDecoTypes.Length);
                 
@@ -758,17 +756,17 @@ public partial class TerrainManager : Node2D
                 // Must be empty to place crystal
                 if (_tiles[x, y] != EMPTY) continue;
                 
-                int texX = x - WorldOffsetX;
-                int texY = y;
+                int worldX = x - WorldOffsetX;
+                int worldY = y;
 
-                float spawnNoise = Hash(texX * 0.53f + NoiseSeed * 1.9f, texY * 0.79f);
+                float spawnNoise = Hash(worldX * 0.53f + NoiseSeed * 1.9f, worldY * 0.79f);
                 // This first roll uses the most lenient threshold; the roll is checked again once
                 // the real orientation is known.
                 if (spawnNoise > spawnChance * orientationChanceScale)
                     continue;
                 
                 // Weighted random selection of crystal type
-                float seed1 = Hash(texX * 0.37f + texY * 0.61f + NoiseSeed, texY * texX * 0.019f);
+                float seed1 = Hash(worldX * 0.37f + worldY * 0.61f + NoiseSeed, worldY * worldX * 0.019f);
                 float selection = seed1 * totalWeight;
                 int crystalIndex = 0;
                 float cumWeight = 0f;
@@ -783,7 +781,7 @@ public partial class TerrainManager : Node2D
                 }
                 
                 var crystal = crystalTypes[crystalIndex];
-                Vector2I anchorPos = new Vector2I(texX, texY);
+                Vector2I anchorPos = new Vector2I(worldX, worldY);
 
                 var validOrientations = new List<CrystalDecoOrientation>();
                 foreach (var orientation in allowedOrientations)
@@ -796,7 +794,7 @@ public partial class TerrainManager : Node2D
                 
                 if (validOrientations.Count > 0)
                 {
-                    var orientation = PickCrystalDecoOrientation(validOrientations, texX, texY);
+                    var orientation = PickCrystalDecoOrientation(validOrientations, worldX, worldY);
                     // Same noise value, stricter threshold; for example a ceiling placement needs
                     // spawnNoise no higher than 0.75 * spawnChance.
                     if (spawnNoise > spawnChance * CrystalDecoOrientationSpawnMultiplier(orientation))
