@@ -316,26 +316,26 @@ public partial class TerrainManager : Node2D
 
 		int maxHealth = GetMaxHealth(STONE);
 		// Step 1: Solid tiles become dirt, the rest air.
-		for (int worldX = 0; worldX < WorldWidth; worldX++)
+		for (int texX = 0; texX < WorldWidth; texX++)
 		{
 			// Called once per column to keep the OS event loop responsive during long generation.
 			PumpOsEvents();
-			int mapX = worldX - WorldOffsetX;
+			int worldX = texX - WorldOffsetX;
 
-			for (int mapY = 0; mapY < WorldHeight; mapY++)
+			for (int worldY = 0; worldY < WorldHeight; worldY++)
 			{
-				if (CalculateIsSolid(mapX, mapY))
+				if (CalculateIsSolid(worldX, worldY))
 				{
-					_tiles[worldX, mapY] = STONE;
-					_health[worldX, mapY] = maxHealth;
+					_tiles[texX, worldY] = STONE;
+					_health[texX, worldY] = maxHealth;
 				}
 				else
 				{
-					_tiles[worldX, mapY] = EMPTY;
-					_health[worldX, mapY] = 0;
+					_tiles[texX, worldY] = EMPTY;
+					_health[texX, worldY] = 0;
 				}
 
-				_hasGold[worldX, mapY] = false;
+				_hasGold[texX, worldY] = false;
 			}
 		}
 
@@ -438,44 +438,44 @@ public partial class TerrainManager : Node2D
 		lowCeilingPillar.Frequency = 0.06f;
 
 		int maxHealth = GetMaxHealth(STONE);
-		for (int worldX = 0; worldX < WorldWidth; worldX++)
+		for (int texX = 0; texX < WorldWidth; texX++)
 		{
 			PumpOsEvents();
-			for (int worldY = 0; worldY < WorldHeight; worldY++)
+			for (int texY = 0; texY < WorldHeight; texY++)
 			{
-				// Convert world coordinates to map coordinates
-				int mapX = worldX - WorldOffsetX;
-				int mapY = worldY;
+				// Convert texture coordinates to world coordinates
+				int worldX = texX - WorldOffsetX;
+				int worldY = texY;
 
 				// Get surface height at this X coordinate
-				float surfaceHeight = GetSurfaceHeight(mapX);
+				float surfaceHeight = GetSurfaceHeight(worldX);
 
 				// Above surface = air
-				if (mapY < surfaceHeight)
+				if (worldY < surfaceHeight)
 				{
-					_tiles[worldX, worldY] = EMPTY;
-					_health[worldX, worldY] = 0;
-					_hasGold[worldX, worldY] = false;
+					_tiles[texX, texY] = EMPTY;
+					_health[texX, texY] = 0;
+					_hasGold[texX, texY] = false;
 					continue;
 				}
 
 				// Outside map bounds = air
-				if (mapX < MapLeft || mapX >= MapRight || mapY >= MapHeight)
+				if (worldX < MapLeft || worldX >= MapRight || worldY >= MapHeight)
 				{
-					_tiles[worldX, worldY] = EMPTY;
-					_health[worldX, worldY] = 0;
-					_hasGold[worldX, worldY] = false;
+					_tiles[texX, texY] = EMPTY;
+					_health[texX, texY] = 0;
+					_hasGold[texX, texY] = false;
 					continue;
 				}
 
 				bool isSolid;
 
 				// Layer-specific ceiling noise
-				float normalizedX = mapX;
+				float normalizedX = worldX;
 				// Stretching Y by 1.8 compresses features vertically, giving wide, flat strata.
-				float normalizedY = mapY * 1.8f;
+				float normalizedY = worldY * 1.8f;
 				float strataValue = lowCeilingStrata.GetNoise2D(normalizedX, normalizedY);
-				float verticalValue = lowCeilingVertical.GetNoise2D(normalizedX * 0.5f, mapY);
+				float verticalValue = lowCeilingVertical.GetNoise2D(normalizedX * 0.5f, worldY);
 				// Maps a weighted sum in [-1,1] to [0,1], so the thresholds below work on a
 				// normalized value.
 				float combinedNoise = (strataValue * 0.7f + verticalValue * 0.3f + 1f) / 2f;
@@ -489,7 +489,7 @@ public partial class TerrainManager : Node2D
 				else if (combinedNoise > layer.LowCeilingThreshold * 0.85f)
 				{
 					// Near threshold = tunnels below low ceiling
-					float tunnelNoise = lowCeilingTunnel.GetNoise2D(normalizedX, mapY * 2f);
+					float tunnelNoise = lowCeilingTunnel.GetNoise2D(normalizedX, worldY * 2f);
 					float normalizedTunnel = (tunnelNoise + 1f) / 2f;
 					// Only the top 18% of tunnel noise opens air in the transition band.
 					isSolid = normalizedTunnel <= 0.82f;
@@ -503,7 +503,7 @@ public partial class TerrainManager : Node2D
 				// Add structural pillars for support (larger cellular features)
 				if (!isSolid && combinedNoise > layer.LowCeilingThreshold + 0.1f)
 				{
-					float pillarNoise = lowCeilingPillar.GetNoise2D(mapX, mapY);
+					float pillarNoise = lowCeilingPillar.GetNoise2D(worldX, worldY);
 					float normalizedPillar = (pillarNoise + 1f) / 2f;
 
 					// Multiplying by 3 means a chance of 1/3 or more fills every deep cavern tile.
@@ -515,16 +515,16 @@ public partial class TerrainManager : Node2D
 
 				if (isSolid)
 				{
-					_tiles[worldX, worldY] = STONE;
-					_health[worldX, worldY] = maxHealth;
+					_tiles[texX, texY] = STONE;
+					_health[texX, texY] = maxHealth;
 				}
 				else
 				{
-					_tiles[worldX, worldY] = EMPTY;
-					_health[worldX, worldY] = 0;
+					_tiles[texX, texY] = EMPTY;
+					_health[texX, texY] = 0;
 				}
 
-				_hasGold[worldX, worldY] = false;
+				_hasGold[texX, texY] = false;
 			}
 		}
 
@@ -589,42 +589,42 @@ public partial class TerrainManager : Node2D
 
 		int carved = 0;
 		// Skips the outer ring of the world so the carving never opens the world border.
-		for (int worldX = 1; worldX < WorldWidth - 1; worldX++)
+		for (int texX = 1; texX < WorldWidth - 1; texX++)
 		{
-			for (int worldY = 1; worldY < WorldHeight - 1; worldY++)
+			for (int texY = 1; texY < WorldHeight - 1; texY++)
 			{
-				int mapX = worldX - WorldOffsetX;
-				int mapY = worldY;
-				if (mapX < MapLeft || mapX >= MapRight || mapY >= MapHeight)
+				int worldX = texX - WorldOffsetX;
+				int worldY = texY;
+				if (worldX < MapLeft || worldX >= MapRight || worldY >= MapHeight)
 					continue;
 
-				float surfaceHeight = GetSurfaceHeight(mapX);
-				float depthBelowSurface = mapY - surfaceHeight;
+				float surfaceHeight = GetSurfaceHeight(worldX);
+				float depthBelowSurface = worldY - surfaceHeight;
 				// Leaves at least 8 tiles of rock under the surface. The second tunnel set appears
 				// only below 24 tiles.
 				if (depthBelowSurface < 8f)
 					continue;
 
-				float curveX = moltenCurve.GetNoise2D(mapX, mapY) * 26f;
-				float curveY = moltenCurve.GetNoise2D(mapX + 250f, mapY - 170f) * 18f;
-				float localWidth = (moltenJitter.GetNoise2D(mapX, mapY) + 1f) * 0.5f;
+				float curveX = moltenCurve.GetNoise2D(worldX, worldY) * 26f;
+				float curveY = moltenCurve.GetNoise2D(worldX + 250f, worldY - 170f) * 18f;
+				float localWidth = (moltenJitter.GetNoise2D(worldX, worldY) + 1f) * 0.5f;
 				float threshold = 0.022f + localWidth * 0.018f;
 				// Small absolute noise values trace thin lines along the zero crossings. The
 				// threshold of 0.022 to 0.040 sets the tunnel width.
-				float tunnelA = Mathf.Abs(moltenTunnel.GetNoise2D(mapX + curveX, (mapY + curveY) * 0.68f));
-				float tunnelB = Mathf.Abs(moltenTunnel.GetNoise2D((mapX + curveX) * 0.72f + 420f, mapY + curveY - 260f));
+				float tunnelA = Mathf.Abs(moltenTunnel.GetNoise2D(worldX + curveX, (worldY + curveY) * 0.68f));
+				float tunnelB = Mathf.Abs(moltenTunnel.GetNoise2D((worldX + curveX) * 0.72f + 420f, worldY + curveY - 260f));
 				bool shouldCarve = tunnelA < threshold || (depthBelowSurface > 24f && tunnelB < threshold * 0.85f);
 
 				if (!shouldCarve)
 					continue;
 
 				// Air is skipped so it is not counted, and clouds are kept as they are.
-				if (_tiles[worldX, worldY] == EMPTY || _tiles[worldX, worldY] == CLOUD)
+				if (_tiles[texX, texY] == EMPTY || _tiles[texX, texY] == CLOUD)
 					continue;
 
-				_tiles[worldX, worldY] = EMPTY;
-				_health[worldX, worldY] = 0;
-				_hasGold[worldX, worldY] = false;
+				_tiles[texX, texY] = EMPTY;
+				_health[texX, texY] = 0;
+				_hasGold[texX, texY] = false;
 				carved++;
 			}
 		}
@@ -670,51 +670,49 @@ public partial class TerrainManager : Node2D
 		moltenPocket.CellularReturnType = FastNoiseLite.CellularReturnTypeEnum.Distance2;
 		moltenPocket.CellularDistanceFunction = FastNoiseLite.CellularDistanceFunctionEnum.Euclidean;
 
-		for (int worldX = 0; worldX < WorldWidth; worldX++)
+		for (int texX = 0; texX < WorldWidth; texX++)
 		{
 			PumpOsEvents();
-			for (int worldY = 0; worldY < WorldHeight; worldY++)
+			for (int texY = 0; texY < WorldHeight; texY++)
 			{
-				int mapX = worldX - WorldOffsetX;
-				int mapY = worldY;
+				int worldX = texX - WorldOffsetX;
+				int worldY = texY;
 
-				float surfaceHeight = GetSurfaceHeight(mapX);
+				float surfaceHeight = GetSurfaceHeight(worldX);
 
 				// Above surface = open sky for this sparser layer.
-				if (mapY < surfaceHeight)
+				if (worldY < surfaceHeight)
 				{
-					_tiles[worldX, worldY] = EMPTY;
-					_health[worldX, worldY] = 0;
-					_hasGold[worldX, worldY] = false;
+					_tiles[texX, texY] = EMPTY;
+					_health[texX, texY] = 0;
+					_hasGold[texX, texY] = false;
 					continue;
 				}
 
 				// Outside map bounds = air.
-				if (mapX < MapLeft || mapX >= MapRight || mapY >= MapHeight)
+				if (worldX < MapLeft || worldX >= MapRight || worldY >= MapHeight)
 				{
-					_tiles[worldX, worldY] = EMPTY;
-					_health[worldX, worldY] = 0;
-					_hasGold[worldX, worldY] = false;
+					_tiles[texX, texY] = EMPTY;
+					_health[texX, texY] = 0;
+					_hasGold[texX, texY] = false;
 					continue;
 				}
 
-				int depthBelowSurface = Math.Max(0, (int)Mathf.Floor(mapY - surfaceHeight));
-				// mapX is passed into the parameter named worldX. The noise is sampled in map
-				// space.
-				bool isMoltenCave = IsMoltenCaveTile(mapX, depthBelowSurface, moltenCavern, moltenHeat, moltenDetail, moltenPocket);
+				int depthBelowSurface = Math.Max(0, (int)Mathf.Floor(worldY - surfaceHeight));
+				bool isMoltenCave = IsMoltenCaveTile(worldX, depthBelowSurface, moltenCavern, moltenHeat, moltenDetail, moltenPocket);
 				if (!isMoltenCave)
 				{
-					_tiles[worldX, worldY] = STONE;
+					_tiles[texX, texY] = STONE;
 					// Unlike the other generators, health is looked up per solid tile instead of
 					// being cached once.
-					_health[worldX, worldY] = GetMaxHealth(STONE);
+					_health[texX, texY] = GetMaxHealth(STONE);
 				}
 				else
 				{
-					_tiles[worldX, worldY] = EMPTY;
-					_health[worldX, worldY] = 0;
+					_tiles[texX, texY] = EMPTY;
+					_health[texX, texY] = 0;
 				}
-				_hasGold[worldX, worldY] = false;
+				_hasGold[texX, texY] = false;
 			}
 		}
 
@@ -916,33 +914,33 @@ public partial class TerrainManager : Node2D
 		int[] colSurfaceY = new int[WorldWidth];
 		bool[] colZoneActive = new bool[WorldWidth];
 
-		for (int worldX = 1; worldX < WorldWidth - 1; worldX++)
+		for (int texX = 1; texX < WorldWidth - 1; texX++)
 		{
 			// Find the lowest air tile resting on solid ground in this column
-			colSurfaceY[worldX] = -1;
+			colSurfaceY[texX] = -1;
 			// Scans bottom-up, so the lowest floor in the column wins. A cloud below does not count
 			// as ground. Columns 0 and WorldWidth-1 are never scanned, so they keep -1 and
 			// stay inactive.
 			for (int y = WorldHeight - 2; y >= 1; y--)
 			{
-				if (_tiles[worldX, y] == EMPTY && _tiles[worldX, y + 1] != EMPTY && _tiles[worldX, y + 1] != CLOUD)
+				if (_tiles[texX, y] == EMPTY && _tiles[texX, y + 1] != EMPTY && _tiles[texX, y + 1] != CLOUD)
 				{
-					colSurfaceY[worldX] = y;
+					colSurfaceY[texX] = y;
 					break;
 				}
 			}
 
-			if (colSurfaceY[worldX] < 0) continue; // No floor found, skip
+			if (colSurfaceY[texX] < 0) continue; // No floor found, skip
 
-			int mapX = worldX - WorldOffsetX;
-			float noiseVal = (lavaNoise.GetNoise2D(mapX, 0) + 1f) / 2f;
-			colZoneActive[worldX] = noiseVal >= 0.6f; // Top 40% = lava zone
+			int worldX = texX - WorldOffsetX;
+			float noiseVal = (lavaNoise.GetNoise2D(worldX, 0) + 1f) / 2f;
+			colZoneActive[texX] = noiseVal >= 0.6f; // Top 40% = lava zone
 		}
 
 		int activeColCount = 0;
-		for (int worldX = 0; worldX < WorldWidth; worldX++)
+		for (int texX = 0; texX < WorldWidth; texX++)
 		{
-			if (colZoneActive[worldX]) activeColCount++;
+			if (colZoneActive[texX]) activeColCount++;
 		}
 		GD.Print($"[TerrainManager] Lava zone columns: {activeColCount}/{WorldWidth}");
 
@@ -953,19 +951,19 @@ public partial class TerrainManager : Node2D
 		int runStart = -1;
 		// Runs to WorldWidth inclusive. The extra step is never active, so a run reaching the
 		// right edge still gets closed and filled.
-		for (int worldX = 0; worldX <= WorldWidth; worldX++)
+		for (int texX = 0; texX <= WorldWidth; texX++)
 		{
-			// The worldX < WorldWidth test must come first. It keeps the extra step from indexing
+			// The texX < WorldWidth test must come first. It keeps the extra step from indexing
 			// past the end of the column arrays.
-			bool isActive = (worldX < WorldWidth) && colZoneActive[worldX] && colSurfaceY[worldX] >= 0;
+			bool isActive = (texX < WorldWidth) && colZoneActive[texX] && colSurfaceY[texX] >= 0;
 
 			if (isActive && runStart < 0)
 			{
-				runStart = worldX;
+				runStart = texX;
 			}
 			else if (!isActive && runStart >= 0)
 			{
-				int runEnd = worldX - 1;
+				int runEnd = texX - 1;
 				// Runs shorter than 4 columns are dropped but still reset runStart below. This
 				// keeps narrow gaps free of lava.
 				if (runEnd - runStart + 1 >= 4) // min 4 air columns
@@ -982,8 +980,8 @@ public partial class TerrainManager : Node2D
 
 					// Compute noise-based target depth: 3 to 6 tiles above surface
 					int centerX = (runStart + runEnd) / 2;
-					int centerMapX = centerX - WorldOffsetX;
-					float sizeVal = (sizeNoise.GetNoise2D(centerMapX, deepestFloor) + 1f) / 2f;
+					int centerWorldX = centerX - WorldOffsetX;
+					float sizeVal = (sizeNoise.GetNoise2D(centerWorldX, deepestFloor) + 1f) / 2f;
 					// sizeVal lies in [0,1], so the result is 3 to 7. The value 7 appears only
 					// when sizeVal is exactly 1, and the clamp caps it at 6. For example, sizeVal
 					// 0.5 gives a depth of 5.
@@ -1004,7 +1002,7 @@ public partial class TerrainManager : Node2D
 						{
 							if (_tiles[x, yy] != EMPTY) break; // Hit solid tile
 
-							// Converts back to map X here. RecordLavaPosition adds WorldOffsetX
+							// Converts back to world X here. RecordLavaPosition adds WorldOffsetX
 							// again only to build the key.
 							RecordLavaPosition(x - WorldOffsetX, yy, placedPositions);
 						}
