@@ -271,15 +271,15 @@ public partial class TerrainManager
 			attempts++;
 
 			// Random position within configured bounds
-			int worldX = rng.Next(margin, WorldWidth - margin);
+			int texX = rng.Next(margin, WorldWidth - margin);
 			// Random.Next throws if minDepth is greater than WorldHeight - 100, or if margin is
 			// greater than WorldWidth - margin.
-			int worldY = rng.Next(minDepth, WorldHeight - 100); // Keep some buffer at bottom
+			int texY = rng.Next(minDepth, WorldHeight - 100); // Keep some buffer at bottom
 
-			int relativeX = worldX - WorldOffsetX;
-			int relativeY = worldY;
+			int worldX = texX - WorldOffsetX;
+			int worldY = texY;
 
-			Vector2I pos = new Vector2I(relativeX, relativeY);
+			Vector2I pos = new Vector2I(worldX, worldY);
 
 			// Check distance from other structures
 			bool tooClose = false;
@@ -296,7 +296,7 @@ public partial class TerrainManager
 				continue;
 
 			// Check if position is solid and surrounded by terrain
-			if (_tiles[worldX, worldY] == EMPTY)
+			if (_tiles[texX, texY] == EMPTY)
 				continue;
 
 			// Verify there's enough terrain around (not on edge of map)
@@ -307,8 +307,8 @@ public partial class TerrainManager
 			{
 				for (int dy = -2; dy <= 2; dy++)
 				{
-					int checkX = worldX + dx;
-					int checkY = worldY + dy;
+					int checkX = texX + dx;
+					int checkY = texY + dy;
 					if (checkX >= 0 && checkX < WorldWidth && checkY >= 0 && checkY < WorldHeight)
 					{
 						if (_tiles[checkX, checkY] != EMPTY)
